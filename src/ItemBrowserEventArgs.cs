@@ -1,0 +1,90 @@
+using System;
+using Fenvovo.ClientAce.OpcCmn;
+
+namespace Fenvovo.ClientAce.BrowseControls
+{
+    /// <summary>
+    /// Event data naming the server addresses chosen in a browser control and the server count that
+    /// came with the choice.
+    /// </summary>
+    public class ItemBrowserEventArgs : EventArgs
+    {
+        #region Properties ********************************************************
+        private OpcUrl[] x_urls;
+        public OpcUrl[] OpcUrls
+        {
+            get
+            {
+                return x_urls;
+            }
+        }
+        /// <summary>
+        /// Taken from the caller unchanged; the class never compares it with the length of OpcUrls.
+        /// </summary>
+        private int x_currentServerCount;
+        public int CurrentServerCount
+        {
+            get
+            {
+                return x_currentServerCount;
+            }
+        }
+        #endregion
+        /// <summary>
+        /// The entry trace reads url.Url, so a null url throws before anything is stored.
+        /// </summary>
+        public ItemBrowserEventArgs(OpcUrl url, int currentServerCount)
+        {
+            #region Code Trace
+            CustomTrace.GetInstance()
+                .TraceCodeEntry(
+                CustomTrace.BrowseControls,
+                System.Diagnostics.TraceEventType.Verbose,
+                0,
+                "ItemBrowserEventArgs::ItemBrowserEventArgs",
+                "url: {0}, currentServerCount: {1}",
+                url.Url, currentServerCount.ToString());
+            #endregion
+            // A single address is wrapped in a one-element array, so OpcUrls has the same shape
+            // whichever constructor was used.
+            x_urls = new OpcUrl[1] { url };
+            x_currentServerCount = currentServerCount;
+            #region Code Trace
+            CustomTrace.GetInstance()
+                .TraceCodeExit(
+                CustomTrace.BrowseControls,
+                System.Diagnostics.TraceEventType.Verbose,
+                0,
+                "ItemBrowserEventArgs::ItemBrowserEventArgs");
+            #endregion
+        }
+
+        /// <summary>
+        /// The array is stored as given, not copied, so later changes by the caller show through
+        /// OpcUrls; a null array fails at the entry trace when Length is read.
+        /// </summary>
+        public ItemBrowserEventArgs(OpcUrl[] urls, int currentServerCount)
+        {
+            #region Code Trace
+            CustomTrace.GetInstance()
+                .TraceCodeEntry(
+                CustomTrace.BrowseControls,
+                System.Diagnostics.TraceEventType.Verbose,
+                0,
+                "ItemBrowserEventArgs::ItemBrowserEventArgs",
+                "urlCount: {0}, currentServerCount: {1}",
+                urls.Length.ToString(), currentServerCount.ToString());
+            #endregion
+            x_urls = urls;
+            x_currentServerCount = currentServerCount;
+            #region Code Trace
+            CustomTrace.GetInstance()
+                .TraceCodeExit(
+                CustomTrace.BrowseControls,
+                System.Diagnostics.TraceEventType.Verbose,
+                0,
+                "ItemBrowserEventArgs::ItemBrowserEventArgs");
+            #endregion
+        }
+    }
+}
