@@ -1490,7 +1490,7 @@ namespace Fenvovo.ClientAce.BrowseControls
                             CertificateConfiguration.CommonName = createCertificateDlg.CommonName;
 
                             String storeName = CertificateConfiguration.CertificateStoreName;
-                            String storeLocation = CertificateConfiguration.CertificateStoreLocation;
+                            WinStoreLocation storeLocation = CertificateConfiguration.CertificateStoreLocation;
 
                             // The new certificate is put into the store with its private key, so
                             // the first lookup step finds it on later runs.

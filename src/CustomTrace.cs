@@ -34,6 +34,9 @@ namespace Fenvovo.ClientAce.BrowseControls
         private const string functionExit = "< ";
         private const string functionNone = "  ";
         private const string csConfigExtension = "config";
+
+        // The event id for traces that have none of their own.
+        public const int NoEventId = 0;
         #endregion
 
         #region Private member variables
@@ -431,6 +434,14 @@ namespace Fenvovo.ClientAce.BrowseControls
             }
         }
         public void TraceCodeExit(TraceSource ts, TraceEventType type, int id, string function, string msg)
+        {
+            if (ts != null)
+            {
+                if (function == null) function = String.Empty;
+                else if (function.Length > maxFunctionNameLength) function = function.Substring(0, maxFunctionNameLength);
+            }
+        }
+        public void TraceCodeExit(TraceSource ts, TraceEventType type, int id, string function, object[] args)
         {
             if (ts != null)
             {

@@ -24,7 +24,7 @@ namespace Fenvovo.ClientAce.BrowseControls
         /// <summary>
         /// AccessRights starts at the enum's default (zero) value until set.
         /// </summary>
-        private Fenvovo.ClientAce.OpcCmn.AccessRights m_AccessRights;
+        private AccessRights m_AccessRights;
 
         #region Properties ********************************************************
 
@@ -88,7 +88,7 @@ namespace Fenvovo.ClientAce.BrowseControls
             }
         }
 
-        public Fenvovo.ClientAce.OpcCmn.AccessRights AccessRights
+        public AccessRights AccessRights
         {
             get
             {

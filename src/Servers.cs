@@ -196,7 +196,7 @@ namespace Fenvovo.ClientAce.BrowseControls
                     NetResource net;
                     // Entries lie back to back; their strings point into the same buffer, so
                     // PtrToStructure copies them out before the next pass reuses it.
-                    int pStruct = lpBuff.ToInt32();
+                    long pStruct = lpBuff.ToInt64();
 
                     for (int i = 0; i < iNameCount; i++)
                     {

@@ -11,6 +11,23 @@ namespace Fenvovo.ClientAce.BrowseControls
 	/// </summary>
 	internal abstract class TreeNodeBase
 	{
+        /// <summary>
+        /// Image list indexes of the node kinds, taken from the Resources constants.
+        /// </summary>
+        public enum NodeImages
+        {
+            Host = Resources.ICON_NODE,
+            Busy = Resources.ICON_TIME,
+            Unclassified = Resources.ICON_HINT,
+            Unknown = Resources.ICON_NODEERROR,
+            OpcDaGroup = Resources.ICON_NEW_NODE,
+            OpcDaServer11 = Resources.ICON_DASERVER,
+            OpcDaServer20 = Resources.ICON_DASERVER,
+            UaServer = Resources.ICON_UASERVER,
+            OpcEventServer = Resources.ICON_AESERVER,
+            OpcBatchServer = Resources.ICON_DASERVER
+        }
+
         #region Fields
 
         private int m_ImageIndex;

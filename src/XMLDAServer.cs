@@ -19,6 +19,8 @@ namespace Fenvovo.ClientAce.BrowseControls
             }
             set
             {
+                // Setting the name it already has is no rename.
+                if (value == base.Name) return;
                 base.Name = value;
                 // The new name becomes the API target. The base constructor sets the name field
                 // directly, so this does not run during construction.
