@@ -2169,7 +2169,7 @@ namespace Fenvovo.ClientAce.BrowseControls
 
         private void treeView_ItemDrag(object sender, ItemDragEventArgs e)
         {
-            if ((((TreeNode)e.Item).Tag.GetType() == typeof(DAChild)) &&
+            if ((((TreeNode)e.Item).Tag is DAChild) &&
                  ((DAChild)((TreeNode)e.Item).Tag).IsItem)
             {
                 DAChild child = (DAChild)((TreeNode)e.Item).Tag;
@@ -2254,13 +2254,22 @@ namespace Fenvovo.ClientAce.BrowseControls
 
         /// <summary>
         /// Called from the server management object, possibly on a thread other than the UI thread.
-        /// BeginInvoke queues RemoveChildren on the tree view's thread, so tree nodes and menu
-        /// items are only changed there. The call does not wait for it to run.
+        /// From another thread, BeginInvoke queues RemoveChildren on the tree view's thread, so tree
+        /// nodes and menu items are only changed there, and the call does not wait for it to run.
+        /// On the tree view's thread it runs at once, so a state left queued behind a later connect
+        /// cannot close that connection.
         /// </summary>
         private void server_ServerStateChanged(int clientHandle, ServerState state)
         {
             CallbackDelegate function = new CallbackDelegate(RemoveChildren);
-            treeView.BeginInvoke(function, new object[]{clientHandle, state});
+            if (treeView.InvokeRequired)
+            {
+                treeView.BeginInvoke(function, new object[]{clientHandle, state});
+            }
+            else
+            {
+                function(clientHandle, state);
+            }
         }
 
         /// <summary>
@@ -2415,10 +2424,10 @@ namespace Fenvovo.ClientAce.BrowseControls
 		}
 
 		/// <summary>
-		/// Returns true when the file was read and held a parseable thumbprint, or when a new empty
-		/// file was created. In the second case thumbprint stays null. An existing file that cannot
-		/// be opened for read/write, has no CertificateThumbprint element, or fails to parse gives
-		/// false, so the caller moves on to the next location.
+		/// Returns true when the file was read and held a parseable thumbprint or none yet, or when
+		/// a new empty file was created. In the last two cases thumbprint stays null. An existing
+		/// file that cannot be opened for read/write, has no CertificateThumbprint element, or fails
+		/// to parse gives false, so the caller moves on to the next location.
 		/// </summary>
 		private bool LoadThumbprint(string fileName, out byte[] thumbprint)
 		{
@@ -2444,10 +2453,14 @@ namespace Fenvovo.ClientAce.BrowseControls
 
 						XmlElement ct = t as XmlElement;
 						String hexString = ct.GetAttribute("Data");
+						// An empty Data attribute (a new file) holds no thumbprint yet.
+						if (hexString.Length == 0)
+						{
+							return writeAccess;
+						}
 
 						// Parses the "1A-2B" form written by SaveThumbprint, one byte per
-						// hyphen-separated part. An empty Data attribute gives one empty part, and
-						// Convert.ToByte then throws, so the result is false.
+						// hyphen-separated part.
 						string[] splitString = hexString.Split('-');
 						thumbprint = new byte[splitString.Length];
 						// Convert it to a hexbinary string

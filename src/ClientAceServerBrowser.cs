@@ -440,27 +440,28 @@ namespace Fenvovo.ClientAce.BrowseControls
             m_RecentlyUsedNodesAPI = new RecentlyUsedNodesAPI(m_PersistentDoc, m_ServerCategories, m_PersistentFile,
                                                               m_SaveIsPossible, m_CustomRemoteMachineCount);
 
+            GenericNode customRemoteMachine;
+            customRemoteMachine = new GenericNode(null, m_CustomRemoteMachines, 31, true, false, m_RecentlyUsedNodesAPI);
+            // Each list API is given its own tree node so the API and the node stay paired.
+            m_RecentlyUsedNodesAPI.SetParent(customRemoteMachine);
             if (m_ShowCustomRemoteMachine)
             {
-                GenericNode customRemoteMachine;
-                customRemoteMachine = new GenericNode(null, m_CustomRemoteMachines, 31, true, false, m_RecentlyUsedNodesAPI);
-                // Each list API is given its own tree node so the API and the node stay paired.
-                m_RecentlyUsedNodesAPI.SetParent(customRemoteMachine);
                 treeView.Nodes.Add(customRemoteMachine.TreeNode);
             }
         }
 
         private void CreateWebServicesNode()
         {
-            if (!m_ShowWebservices)
-            {
-                return;
-            }
-
+            // Created even when the webservices node is hidden, because AddServer still adds
+            // XML-DA URLs to this list.
             m_WebservicesAPI = new WebservicesAPI(m_PersistentDoc, m_PersistentFile, m_SaveIsPossible);
 
             GenericNode webservices = new GenericNode(null, "Webservices", 8, true, false, m_WebservicesAPI);
             m_WebservicesAPI.SetParent(webservices);
+            if (!m_ShowWebservices)
+            {
+                return;
+            }
             // The placeholder child carries a string tag; F2 and AfterSelect treat string tags as
             // editable entries.
             TreeNode addServer = new TreeNode("<Select to add webservice (press F2 to edit)>", 27, 15);
@@ -559,11 +560,11 @@ namespace Fenvovo.ClientAce.BrowseControls
 
                 if (e.Node.Tag.GetType() == typeof(COMServer))
                 {
-                    if (m_AdditionalMenuItems[OpcType.DA] != null || m_AdditionalMenuItems[OpcType.DA] != null && ((COMServer)e.Node.Tag).API.GetType() == typeof(DAServerAPI))
+                    if (m_AdditionalMenuItems[OpcType.DA] != null && ((COMServer)e.Node.Tag).API is DAServerAPI)
                     {
                         contextMenu.MenuItems.AddRange(((MenuItems)m_AdditionalMenuItems[OpcType.DA]).ToArray());
                     }
-                    else if (m_AdditionalMenuItems[OpcType.AE] != null)
+                    else if (m_AdditionalMenuItems[OpcType.AE] != null && !(((COMServer)e.Node.Tag).API is DAServerAPI))
                     {
                         contextMenu.MenuItems.AddRange(((MenuItems)m_AdditionalMenuItems[OpcType.AE]).ToArray());
                     }

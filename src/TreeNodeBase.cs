@@ -310,9 +310,9 @@ namespace Fenvovo.ClientAce.BrowseControls
         {
             CustomTrace.GetInstance().TraceCodeEntry(CustomTrace.BrowseControls, TraceEventType.Verbose, 0x0, "TreeNodeBase::AddChild", "child: {0}, index: {1}", child.m_Name, index.ToString());
             RemoveDummy();
-            m_Children.Add(child);
-            // The index counts displayed nodes, while Children always appends, so the two orders
-            // can differ.
+            // The index counts displayed nodes; Children takes the same place, so both orders stay
+            // aligned.
+            m_Children.Insert(index, child);
             TreeNode.Nodes.Insert(index, child.TreeNode);
             CustomTrace.GetInstance().TraceCodeExit(CustomTrace.BrowseControls, TraceEventType.Verbose, 0x0, "TreeNodeBase::AddChild", new object[] { });
         }

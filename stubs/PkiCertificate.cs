@@ -23,13 +23,19 @@ namespace Fenvovo.ClientAce.OpcCmn
         }
 
         /// <summary>
-        /// Creates a self-signed certificate (RSA 2048, SHA-256, five years) whose subject
-        /// alternative name holds the application URI, the domain name and the IP address.
+        /// Creates a self-signed certificate (RSA 1024, SHA-256, five years) whose subject
+        /// alternative name holds the application URI, the domain name and the IP address (1024
+        /// bits: Mono's managed RSA takes seconds for 2048). A country that is not a two-letter
+        /// code is refused, as X.520 demands.
         /// </summary>
         public PkiCertificate(string applicationURI, string ipAddress, string domainName, string commonName, string organization,
             string organizationUnit, string locality, string state, string country)
         {
-            RSACryptoServiceProvider key = new RSACryptoServiceProvider(2048);
+            if (!string.IsNullOrEmpty(country) && country.Length != 2)
+            {
+                throw new ArgumentException("The country must be a two-letter code (ISO 3166), e.g. DE.");
+            }
+            RSACryptoServiceProvider key = new RSACryptoServiceProvider(1024);
             string subject = "CN=" + commonName;
             string[][] parts = { new[] { "O", organization }, new[] { "OU", organizationUnit }, new[] { "L", locality }, new[] { "S", state }, new[] { "C", country }, new[] { "DC", domainName } };
             foreach (string[] part in parts)
