@@ -12,8 +12,6 @@ namespace BrowseControls.Tests
 {
     public class ItemBrowserJobsTests : UiTest
     {
-        private const string Da = "opcda://localhost/StandIn.DaServer.1/{3E5E2C11-6A5B-4F45-9D1F-0B4C1D2E3F40}";
-        private const string XmlDa = "http://localhost:8080/StandIn/XmlDa";
 
         private ClientAceItemBrowser browser;
 

@@ -10,9 +10,6 @@ namespace BrowseControls.Tests
 {
     public class ItemBrowserTests : UiTest
     {
-        private const string Da = "opcda://localhost/StandIn.DaServer.1/{3E5E2C11-6A5B-4F45-9D1F-0B4C1D2E3F40}";
-        private const string XmlDa = "http://localhost:8080/StandIn/XmlDa";
-        private const string Ua = "opc.tcp://localhost:4840/StandIn";
 
         /// <summary>
         /// The root node of a server added to the item browser.

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
@@ -13,8 +14,6 @@ namespace BrowseControls.Tests
 {
     public class SecurityTests : UiTest
     {
-        private const string DaServer = "opcda://localhost/StandIn.DaServer.1/{3E5E2C11-6A5B-4F45-9D1F-0B4C1D2E3F40}";
-        private const string UaServer = "opc.tcp://localhost:4840/StandIn";
         private const string Basic256Sha256 = "http://opcfoundation.org/UA/SecurityPolicy#Basic256Sha256";
 
         [Fact]
@@ -43,8 +42,8 @@ namespace BrowseControls.Tests
             Raise(tree, "OnDoubleClick", EventArgs.Empty);
 
             Assert.Equal(new[] { "Click to change server", "StandIn.DaServer.1@localhost" }, Texts(tree.Nodes));
-            Assert.Equal(new[] { DaServer }, Texts(Expand(Find(Tree(seen.ServerBrowser).Nodes, "Recently Used Servers")).Nodes));
-            Assert.Contains(DaServer, File.ReadAllText(SettingsFile("ServerBrowser.config.xml")));
+            Assert.Equal(new[] { Da }, Texts(Expand(Find(Tree(seen.ServerBrowser).Nodes, "Recently Used Servers")).Nodes));
+            Assert.Contains(Da, File.ReadAllText(SettingsFile("ServerBrowser.config.xml")));
         }
 
         [Fact]
@@ -112,7 +111,7 @@ namespace BrowseControls.Tests
         public void WrongUserNameShowsTheServersRefusal()
         {
             ClientAceItemBrowser browser = NewItemBrowser();
-            OpcUrl url = new OpcUrl(UaServer);
+            OpcUrl url = new OpcUrl(Ua);
             url.UserIdentity = new UserIdentityTokenUserPassword { UserName = "operator", Password = "secret" };
             browser.AddServer(url);
             TreeNode server = Tree(browser).Nodes[0];
@@ -228,7 +227,7 @@ namespace BrowseControls.Tests
 
         private static OpcUrl SecuredUrl()
         {
-            OpcUrl url = new OpcUrl(UaServer);
+            OpcUrl url = new OpcUrl(Ua);
             url.SecurityPolicyUri = Basic256Sha256;
             url.MessageSecurityMode = MessageSecurityMode.SignAndEncrypt;
             url.UserIdentity = new UserIdentityTokenUserPassword { UserName = "operator", Password = "secret" };
@@ -260,7 +259,7 @@ namespace BrowseControls.Tests
             First.Value.toWindowsStoreWithPrivateKey(WinStoreLocation.CurrentUser, "pairs");
             Second.Value.toWindowsStoreWithPrivateKey(WinStoreLocation.CurrentUser, "pairs");
             byte[] server;
-            new OpcServerEnum().getCertificateForEndpoint(UaServer, Basic256Sha256, MessageSecurityMode.SignAndEncrypt, out server);
+            new OpcServerEnum().getCertificateForEndpoint(Ua, Basic256Sha256, MessageSecurityMode.SignAndEncrypt, out server);
             PkiCertificate.fromDER(server).toWindowsStore(WinStoreLocation.CurrentUser, "pairs");
         }
 
@@ -286,11 +285,17 @@ namespace BrowseControls.Tests
         {
             List<string> shown = new List<string>();
             HashSet<Form> seen = new HashSet<Form>();
+            Stopwatch watch = Stopwatch.StartNew();
             using (Timer timer = new Timer())
             {
                 timer.Interval = 50;
                 timer.Tick += (sender, args) =>
                 {
+                    // A dialog left open by a failing answer is closed rather than hanging the run.
+                    if (watch.ElapsedMilliseconds > 10000)
+                    {
+                        Application.OpenForms.Cast<Form>().Where(f => f.Visible && f.Modal).ToList().ForEach(f => f.Close());
+                    }
                     foreach (Form dialog in Application.OpenForms.Cast<Form>().Where(f => f.Visible && f.Modal && seen.Add(f)).ToList())
                     {
                         Action<Form> answer = answers.Where(a => a.Key == dialog.GetType()).Select(a => a.Value).FirstOrDefault();

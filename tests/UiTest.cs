@@ -19,6 +19,10 @@ namespace BrowseControls.Tests
     /// </summary>
     public abstract class UiTest : IDisposable
     {
+        protected const string Da = "opcda://localhost/StandIn.DaServer.1/{3E5E2C11-6A5B-4F45-9D1F-0B4C1D2E3F40}";
+        protected const string XmlDa = "http://localhost:8080/StandIn/XmlDa";
+        protected const string Ua = "opc.tcp://localhost:4840/StandIn";
+
         protected readonly string Folder = Path.Combine(Path.GetTempPath(), "browsetest-" + Guid.NewGuid().ToString("N"));
         protected readonly string StandIn;
         protected readonly Form Form = new Form();
@@ -160,16 +164,22 @@ namespace BrowseControls.Tests
 
         /// <summary>
         /// Answers the next modal dialog of type T: the step runs on each timer tick while the
-        /// dialog is open, until it returns true.
+        /// dialog is open, until it returns true. A dialog still open after 5 s is closed, so a
+        /// failing step fails the test instead of hanging it.
         /// </summary>
         protected static void Answer<T>(Func<T, bool> step) where T : Form
         {
             System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer();
+            Stopwatch watch = Stopwatch.StartNew();
             timer.Interval = 50;
             timer.Tick += (sender, args) =>
             {
                 T dialog = Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible);
-                if (dialog != null && step(dialog))
+                if (dialog != null && watch.ElapsedMilliseconds > 5000)
+                {
+                    dialog.Close();
+                }
+                if (dialog != null && (!dialog.Visible || step(dialog)))
                 {
                     timer.Stop();
                 }
