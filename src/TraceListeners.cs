@@ -221,17 +221,6 @@ namespace Fenvovo.ClientAce.BrowseControls
 
         #region Properties
 
-        /// <summary>
-        /// Full path of the trace file.
-        /// </summary>
-        public string FileName
-        {
-            get
-            {
-                return m_FileName;
-            }
-        }
-
         public override bool IsThreadSafe
         {
             get

@@ -59,13 +59,9 @@ namespace Fenvovo.ClientAce.OpcDaClient
     {
         public ConnectInfo(string localeId, bool retryInitialConnection, bool retryAfterConnectionError, int timeout)
         {
-            LocaleId = localeId;
-            Timeout = timeout;
             MessageSecurityMode = OpcDaClient.MessageSecurityMode.None;
         }
 
-        public string LocaleId { get; set; }
-        public int Timeout { get; set; }
         public string SecurityPolicyUri { get; set; }
         public byte MessageSecurityMode { get; set; }
         public byte[] ServerCertificate { get; set; }
