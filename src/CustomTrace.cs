@@ -368,12 +368,13 @@ namespace Fenvovo.ClientAce.BrowseControls
         /// <param name="function">Function name</param>
         public void TraceCode(TraceSource ts, TraceEventType type, int id, string function)
         {
-            // Each hook only normalises the function name: null becomes empty and names over 40
-            // characters are cut to the first 40. It writes nothing to the source.
+            // Each hook normalises the function name (null becomes empty and names over 40
+            // characters are cut to the first 40), then writes one event to the source.
             if (ts != null)
             {
                 if (function == null) function = String.Empty;
                 else if (function.Length > maxFunctionNameLength) function = function.Substring(0, maxFunctionNameLength);
+                WriteTrace(ts, type, id, functionNone, function, null, null);
             }
         }
         public void TraceCode(TraceSource ts, TraceEventType type, int id, string function, string msg)
@@ -382,6 +383,7 @@ namespace Fenvovo.ClientAce.BrowseControls
             {
                 if (function == null) function = String.Empty;
                 else if (function.Length > maxFunctionNameLength) function = function.Substring(0, maxFunctionNameLength);
+                WriteTrace(ts, type, id, functionNone, function, msg, null);
             }
         }
         /// <summary>
@@ -399,6 +401,7 @@ namespace Fenvovo.ClientAce.BrowseControls
             {
                 if (function == null) function = String.Empty;
                 else if (function.Length > maxFunctionNameLength) function = function.Substring(0, maxFunctionNameLength);
+                WriteTrace(ts, type, id, functionNone, function, format, args);
             }
         }
         public void TraceCodeEntry(TraceSource ts, TraceEventType type, int id, string function)
@@ -407,6 +410,7 @@ namespace Fenvovo.ClientAce.BrowseControls
             {
                 if (function == null) function = String.Empty;
                 else if (function.Length > maxFunctionNameLength) function = function.Substring(0, maxFunctionNameLength);
+                WriteTrace(ts, type, id, functionEntry, function, null, null);
             }
         }
         public void TraceCodeEntry(TraceSource ts, TraceEventType type, int id, string function, string msg)
@@ -415,6 +419,7 @@ namespace Fenvovo.ClientAce.BrowseControls
             {
                 if (function == null) function = String.Empty;
                 else if (function.Length > maxFunctionNameLength) function = function.Substring(0, maxFunctionNameLength);
+                WriteTrace(ts, type, id, functionEntry, function, msg, null);
             }
         }
         public void TraceCodeEntry(TraceSource ts, TraceEventType type, int id, string function, string format, params object[] args)
@@ -423,6 +428,7 @@ namespace Fenvovo.ClientAce.BrowseControls
             {
                 if (function == null) function = String.Empty;
                 else if (function.Length > maxFunctionNameLength) function = function.Substring(0, maxFunctionNameLength);
+                WriteTrace(ts, type, id, functionEntry, function, format, args);
             }
         }
         public void TraceCodeExit(TraceSource ts, TraceEventType type, int id, string function)
@@ -431,6 +437,7 @@ namespace Fenvovo.ClientAce.BrowseControls
             {
                 if (function == null) function = String.Empty;
                 else if (function.Length > maxFunctionNameLength) function = function.Substring(0, maxFunctionNameLength);
+                WriteTrace(ts, type, id, functionExit, function, null, null);
             }
         }
         public void TraceCodeExit(TraceSource ts, TraceEventType type, int id, string function, string msg)
@@ -439,6 +446,7 @@ namespace Fenvovo.ClientAce.BrowseControls
             {
                 if (function == null) function = String.Empty;
                 else if (function.Length > maxFunctionNameLength) function = function.Substring(0, maxFunctionNameLength);
+                WriteTrace(ts, type, id, functionExit, function, msg, null);
             }
         }
         public void TraceCodeExit(TraceSource ts, TraceEventType type, int id, string function, object[] args)
@@ -447,6 +455,7 @@ namespace Fenvovo.ClientAce.BrowseControls
             {
                 if (function == null) function = String.Empty;
                 else if (function.Length > maxFunctionNameLength) function = function.Substring(0, maxFunctionNameLength);
+                WriteTrace(ts, type, id, functionExit, function, null, null);
             }
         }
         public void TraceCodeExit(TraceSource ts, TraceEventType type, int id, string function, string format, params object[] args)
@@ -455,7 +464,16 @@ namespace Fenvovo.ClientAce.BrowseControls
             {
                 if (function == null) function = String.Empty;
                 else if (function.Length > maxFunctionNameLength) function = function.Substring(0, maxFunctionNameLength);
+                WriteTrace(ts, type, id, functionExit, function, format, args);
             }
+        }
+        /// <summary>
+        /// Writes one event to the source: the prefix, the function name, then the message or the
+        /// format, which the source's listeners fill in with the args (none for null).
+        /// </summary>
+        private static void WriteTrace(TraceSource ts, TraceEventType type, int id, string prefix, string function, string format, object[] args)
+        {
+            ts.TraceEvent(type, id, format == null ? prefix + function : prefix + function + " " + format, args);
         }
         /// <summary>
         /// Activates the trace for all message boxes

@@ -10,7 +10,8 @@ namespace Fenvovo.ClientAce.BrowseControls
 {
     /// <summary>
     /// Base class for the trace listeners of this library. Everything written is also raised
-    /// as a <see cref="WriteTraceEvent"/>, so an output window can show the trace.
+    /// as a <see cref="WriteTraceEvent"/>, so an output window can show the trace (the file
+    /// listener raises nothing, so that a window gets each event once).
     /// </summary>
     internal abstract class NotifyTraceListener : TraceListener
     {
@@ -71,7 +72,7 @@ namespace Fenvovo.ClientAce.BrowseControls
         /// Raises <see cref="WriteTraceEvent"/>.
         /// </summary>
         /// <param name="e">Event data</param>
-        protected void OnWriteTraceEvent(TraceEventArgs e)
+        protected virtual void OnWriteTraceEvent(TraceEventArgs e)
         {
             EventHandler<TraceEventArgs> handler = m_WriteTraceEvent;
 
@@ -231,6 +232,14 @@ namespace Fenvovo.ClientAce.BrowseControls
         #endregion
 
         #region TraceListener overrides
+
+        /// <summary>
+        /// Raises nothing: the debug listener, on the same sources, raises each event for the
+        /// output window.
+        /// </summary>
+        protected override void OnWriteTraceEvent(TraceEventArgs e)
+        {
+        }
 
         /// <summary>
         /// Lets the attributes maxTraceSize and maxBackfiles pass the attribute check.

@@ -25,6 +25,8 @@ namespace BrowseControls.Tests
             string text = "traced " + Guid.NewGuid();
 
             CustomTrace.BrowseControls.TraceEvent(TraceEventType.Error, 1, text);
+            trace.SetTraceLevel(SourceLevels.All, SourceLevels.All, SourceLevels.All);
+            new ClientAceItemBrowser().AddServer("opcda://localhost/" + text.Substring(7));
             trace.SetTraceLevel(SourceLevels.Off, SourceLevels.Error, SourceLevels.Verbose);
             CustomTrace.BrowseControls.TraceEvent(TraceEventType.Error, 1, text + " when off");
             SourceLevels browse, connector, common;
@@ -32,10 +34,13 @@ namespace BrowseControls.Tests
             trace.SetTraceLevel(SourceLevels.Warning, SourceLevels.Warning, SourceLevels.Warning);
 
             Assert.Equal(new[] { SourceLevels.Off, SourceLevels.Error, SourceLevels.Verbose }, new[] { browse, connector, common });
-            Assert.Contains(shown, args => args.Text.Contains(text) && args.Category == "Error");
+            Assert.Single(shown, args => args.Text.Contains(text) && args.Category == "Error");
+            Assert.Single(shown, args => args.Text.EndsWith("Verbose: 0 : > OPCItemBrowser::AddServer Server: opcda://localhost/" + text.Substring(7)));
+            Assert.Single(shown, args => args.Text.EndsWith("Verbose: 0 : < OPCItemBrowser::AddServer"));
             Assert.DoesNotContain(shown, args => args.Text.Contains("when off"));
             string log = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Fenvovo.ClientAce.BrowseControls.log"));
             Assert.Contains(text, log);
+            Assert.Contains("> OPCItemBrowser::AddServer Server: opcda://localhost/" + text.Substring(7), log);
             Assert.DoesNotContain(text + " when off", log);
         }
 
