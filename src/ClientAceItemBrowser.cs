@@ -1625,6 +1625,18 @@ namespace Fenvovo.ClientAce.BrowseControls
                         treeView.ContextMenu.MenuItems.Add(item);
                     }
                 }
+                else if (nodeAt.Tag is DAChild)
+                {
+                    // Items, hints (no item name or path, as in the item list) and branches get
+                    // the items registered for their kind.
+                    DAChild child = (DAChild)nodeAt.Tag;
+                    NodeType kind = child.IsItem ? NodeType.Item
+                        : ((child.Item.ItemPath.Length == 0) && (child.Item.ItemName.Length == 0)) ? NodeType.Hint : NodeType.Branch;
+                    if (m_AdditionalMenuItems[kind] != null)
+                    {
+                        treeView.ContextMenu.MenuItems.AddRange(((MenuItems)m_AdditionalMenuItems[kind]).ToArray());
+                    }
+                }
                 else if ((nodeAt.Tag is ServerBrowserDlg) && m_ShowAddServerMenuItem && !treeView.ContextMenu.MenuItems.Contains(m_AddServerMenuItem))
                 {
                     treeView.ContextMenu.MenuItems.Add(m_AddServerMenuItem);

@@ -268,15 +268,24 @@ namespace BrowseControls.Tests
         // Job 4: own menu items and layout
 
         [Fact]
-        public void OwnMenuItemOfServersGivesItsHandle()
+        public void OwnMenuItemsShowOnTheirKindOfNodeAndGiveTheirHandles()
         {
-            object handle = new object();
             object clicked = null;
             TreeNode server = AddServer(Da);
-            browser.AddContextMenuItem("Mine", handle, NodeType.Server);
+            foreach (NodeType type in new[] { NodeType.Server, NodeType.Branch, NodeType.Item, NodeType.Hint })
+            {
+                browser.AddContextMenuItem("Mine " + type, type, type);
+            }
             browser.ContextMenuItemClicked += (h, args) => clicked = h;
-            Menu(server, "Mine").PerformClick();
-            Assert.Same(handle, clicked);
+            TreeNode line = Line1(server);
+            var nodes = new[] { Tuple.Create(server, NodeType.Server), Tuple.Create(line, NodeType.Branch),
+                Tuple.Create(Find(line.Nodes, "Counter"), NodeType.Item), Tuple.Create(Find(server.Nodes, "Read this first"), NodeType.Hint) };
+            foreach (var node in nodes)
+            {
+                Menu(node.Item1, "Mine " + node.Item2).PerformClick();
+                Assert.Equal(node.Item2, clicked);
+                Assert.Single(server.TreeView.ContextMenu.MenuItems.Cast<MenuItem>(), m => m.Text.StartsWith("Mine"));
+            }
         }
 
         [Fact]
