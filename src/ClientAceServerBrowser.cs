@@ -465,7 +465,7 @@ namespace Fenvovo.ClientAce.BrowseControls
             // The placeholder child carries a string tag; F2 and AfterSelect treat string tags as
             // editable entries.
             TreeNode addServer = new TreeNode("<Select to add webservice (press F2 to edit)>", 27, 15);
-            addServer.Tag = "Add Webservice";
+            addServer.Tag = "<Select to add webservice (press F2 to edit)>";
             webservices.TreeNode.Tag = webservices;
             webservices.TreeNode.Nodes.Add(addServer);
             treeView.Nodes.Add(webservices.TreeNode);
@@ -762,7 +762,7 @@ namespace Fenvovo.ClientAce.BrowseControls
         {
             Server server;
 
-            server = treeView.SelectedNode.Tag as Server;
+            server = treeView.SelectedNode == null ? null : treeView.SelectedNode.Tag as Server;
 
             if (server != null)
             {
@@ -772,7 +772,7 @@ namespace Fenvovo.ClientAce.BrowseControls
 
         public OpcUrl GetSelectedServer()
         {
-            Server server = treeView.SelectedNode.Tag as Server;
+            Server server = treeView.SelectedNode == null ? null : treeView.SelectedNode.Tag as Server;
 
             if (server != null)
             {
@@ -1010,10 +1010,12 @@ namespace Fenvovo.ClientAce.BrowseControls
 
         /// <summary>
         /// Writes a fresh document with root ServerBrowser and an empty RecentlyUsedServers
-        /// element, overwriting any file at that path, in UTF-8.
+        /// element, overwriting any file at that path, in UTF-8. What an earlier location left in
+        /// the document is dropped first.
         /// </summary>
         private void CreateNewPersistentFile(string file)
         {
+            m_PersistentDoc.RemoveAll();
             XmlElement elemBase = m_PersistentDoc.CreateElement("ServerBrowser");
             m_PersistentDoc.AppendChild(elemBase);
 

@@ -86,12 +86,13 @@ namespace Fenvovo.ClientAce.BrowseControls
 			}
 			set
 			{
-				// Clears both the XML entries and the tree children, then adds the new URLs one by
-				// one, so the last URL in the array ends up first.
+				// Clears the XML entries, the tree children and their count, then adds the new URLs
+				// one by one, so the last URL in the array ends up first.
 				XmlNode recentlyUsedNode = m_Document.SelectSingleNode(RecentlyUsedServersNodeAbsolut);
 				if(recentlyUsedNode != null)
 				{
 					recentlyUsedNode.RemoveAll();
+					m_CurrentServerCount = 0;
 					if(m_Parent != null)
 					{
 						m_Parent.Children.RemoveRange(0,m_Parent.Children.Count);
@@ -153,11 +154,14 @@ namespace Fenvovo.ClientAce.BrowseControls
 					OpcUrl opcUrl = new OpcUrl(server.GetAttribute(UrlAttribute));
                     if (opcUrl.Type == OpcType.UA)
                     {
-                        // Get security attributes
-                        opcUrl.SecurityPolicyUri = server.GetAttribute(RecentlyUsedServersAPI.SecurityPolicyUriAttribute);
-                        // Convert.ToByte returns 0 for a null string but throws for an empty or
-                        // non-numeric one, so a UA entry without this attribute stops the rebuild.
-                        opcUrl.MessageSecurityMode = Convert.ToByte(server.GetAttribute(RecentlyUsedServersAPI.MessageSecurityModeAttribute));
+                        // Get security attributes; an entry saved without them keeps the defaults
+                        // (None), as AddServer and RemoveServer compare it.
+                        string securityPolicyUri = server.GetAttribute(RecentlyUsedServersAPI.SecurityPolicyUriAttribute);
+                        if (securityPolicyUri.Length > 0)
+                            opcUrl.SecurityPolicyUri = securityPolicyUri;
+                        string messageSecurityMode = server.GetAttribute(RecentlyUsedServersAPI.MessageSecurityModeAttribute);
+                        if (messageSecurityMode.Length > 0)
+                            opcUrl.MessageSecurityMode = Convert.ToByte(messageSecurityMode);
                         opcUrl.ProgID = server.GetAttribute(RecentlyUsedServersAPI.ApplicationName);
                     }
 					// Types other than DA, DX and UA leave this null and get no tree node, yet
@@ -336,7 +340,8 @@ namespace Fenvovo.ClientAce.BrowseControls
                     break;
 			}
 					
-			if(striped != null)
+			// Without a parent yet there is no tree to show the server in; GetChildren shows it later.
+			if(striped != null && this.m_Parent != null)
 			{
 				striped.TreeNode.Tag = striped;
 				// Position 0 puts the newest server first in the tree, matching the XML order.
@@ -344,10 +349,9 @@ namespace Fenvovo.ClientAce.BrowseControls
 				striped.ServerRemoved += new Server.RemovedServer(server_NodeRemoved);
 			}
 					
-			m_CurrentServerCount++;
 			// Example: with MaxCount 5, a sixth node brings the count to 6, so index 5, the last,
 			// is removed and the count is set back to 5.
-			if(m_CurrentServerCount > m_RecentlyUsedServersCount)
+			if(this.m_Parent != null && ++m_CurrentServerCount > m_RecentlyUsedServersCount)
 			{
 				this.m_Parent.TreeNode.Nodes.RemoveAt(m_CurrentServerCount - 1);
 				this.m_Parent.Children.RemoveAt(m_CurrentServerCount - 1);
@@ -408,10 +412,13 @@ namespace Fenvovo.ClientAce.BrowseControls
 			    {
 			        var serverUrl = server.GetAttribute(UrlAttribute);
 			        var securityPolicyUri = server.GetAttribute(RecentlyUsedServersAPI.SecurityPolicyUriAttribute);
-			        // Unlike AddServer, an empty or non-numeric mode attribute throws here instead
-			        // of falling back to 1.
+			        // As in AddServer, an entry saved without security attributes is compared as
+			        // the None policy with mode 1.
+			        if (securityPolicyUri.Length == 0)
+			            securityPolicyUri = "http://opcfoundation.org/UA/SecurityPolicy#None";
+			        var messageSecurityModeText = server.GetAttribute(RecentlyUsedServersAPI.MessageSecurityModeAttribute);
 			        var messageSecurityMode =
-			            Convert.ToByte(server.GetAttribute(RecentlyUsedServersAPI.MessageSecurityModeAttribute));
+			            messageSecurityModeText.Length == 0 ? (byte)1 : Convert.ToByte(messageSecurityModeText);
 					if ((opcUrl.Url == serverUrl) && (opcUrl.SecurityPolicyUri == securityPolicyUri) &&
 						(opcUrl.MessageSecurityMode == messageSecurityMode))
 					{

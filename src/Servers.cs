@@ -165,9 +165,10 @@ namespace Fenvovo.ClientAce.BrowseControls
         public void WNetOpenEnum(object o, TreeNodeBase parent, ServerCategory[] categories)
         {
             CustomTrace.GetInstance().TraceCodeEntry(CustomTrace.BrowseControls, TraceEventType.Verbose, 0x0, "WNetOpenEnum::WNetOpenEnum");
+            IntPtr hEnum = IntPtr.Zero;
+            IntPtr lpBuff = IntPtr.Zero;
             try
             {
-                IntPtr hEnum;
                 // o is passed as lpNetResource. Null starts at the top of the network; a
                 // NetResource kept in a node's Tag enumerates that container's contents.
                 int result = WNetOpenEnum(ResourceScope.RESOURCE_GLOBALNET, ResourceType.RESOURCETYPE_ANY, ResourceUsage.RESOURCEUSAGE_ALL, o, out hEnum);
@@ -179,7 +180,7 @@ namespace Fenvovo.ClientAce.BrowseControls
                 int iNameCount;
                 // A 16 KB buffer is reused for every pass.
                 int iBuffSize = 0x4000;
-                IntPtr lpBuff = System.Runtime.InteropServices.Marshal.AllocHGlobal(iBuffSize);
+                lpBuff = System.Runtime.InteropServices.Marshal.AllocHGlobal(iBuffSize);
 
                 while (true)
                 {
@@ -231,14 +232,22 @@ namespace Fenvovo.ClientAce.BrowseControls
                         pStruct += System.Runtime.InteropServices.Marshal.SizeOf(net);
                     }
                 }
-                WNetCloseEnum(hEnum);
-                System.Runtime.InteropServices.Marshal.FreeHGlobal(lpBuff);
             }
             catch (Exception ex)
             {
                 // Exceptions are traced, not rethrown; children added before the failure stay on
                 // the parent.
                 CustomTrace.GetInstance().TraceCode(CustomTrace.BrowseControls, TraceEventType.Error, 0x0, "WNetOpenEnum::WNetOpenEnum", "{0} ex.Message : {1} , ex.StackTrace : {2} , InnerException {3} InnerException.Message : {4} , InnerException.StackTrace : {5}", ex.GetType().Name, ex.Message, ex.StackTrace, ex.InnerException == null ? string.Empty : ex.InnerException.GetType().Name, ex.InnerException == null ? string.Empty : ex.InnerException.Message, ex.InnerException == null ? string.Empty : ex.InnerException.StackTrace);
+            }
+            finally
+            {
+                // The buffer is allocated right after the enumeration opened, so both are released
+                // together, after a failure in the loop too.
+                if (lpBuff != IntPtr.Zero)
+                {
+                    WNetCloseEnum(hEnum);
+                    System.Runtime.InteropServices.Marshal.FreeHGlobal(lpBuff);
+                }
             }
             CustomTrace.GetInstance().TraceCodeExit(CustomTrace.BrowseControls, TraceEventType.Verbose, 0x0, "WNetOpenEnum::WNetOpenEnum",new object[] {});
         }

@@ -54,9 +54,9 @@ namespace Fenvovo.ClientAce.BrowseControls
 
 			    return null;
 			}
-			// Setting clears both the XML list and the tree, then re-adds each name through
-			// AddNode. Because each add goes to the front, the last name in the value ends up
-			// first, and the file is saved once per name when saving is on.
+			// Setting clears the XML list, the tree and the shown count, then re-adds each name
+			// through AddNode. Because each add goes to the front, the last name in the value ends
+			// up first, and the file is saved once per name when saving is on.
 			set
 			{
 				XmlNode recentlyUsedNodesNode = m_Document.SelectSingleNode(RecentlyUsedNodesAPI.RecentlyUsedNodesNodeAbsolut);
@@ -64,6 +64,7 @@ namespace Fenvovo.ClientAce.BrowseControls
 				if (recentlyUsedNodesNode != null)
 				{
 					recentlyUsedNodesNode.RemoveAll();
+					m_CurrentNodeCount = 0;
 
 					// Both the child list and the tree nodes are cleared, which also drops the
 					// add-node entry until GetChildren runs again.
@@ -334,6 +335,9 @@ namespace Fenvovo.ClientAce.BrowseControls
 			// remove recent nodes, must do before the tree is modified, index matters
 			if (recentNodesNode != null)
 			{
+				// The first m_CurrentNodeCount entries are the hosts shown in the tree.
+				int currentIndex = 0;
+				bool shown = false;
                 foreach (XmlElement el in recentNodesNode)
 				{
 					if (nodeName == el.GetAttribute(RecentlyUsedNodesAPI.NameAttribute))
@@ -341,9 +345,12 @@ namespace Fenvovo.ClientAce.BrowseControls
                         // The loop breaks right after the removal, so the enumerator is not
                         // advanced over the changed collection.
                         el.ParentNode.RemoveChild(el);
+						shown = currentIndex < m_CurrentNodeCount;
 
 						break;
 					}
+
+					currentIndex++;
 				}
 
 				// remove node from the tree
@@ -365,8 +372,9 @@ namespace Fenvovo.ClientAce.BrowseControls
                         m_Document.Save(m_FileName);
                 }
 
-				// The count is decremented even when no displayed host matched the name.
-				m_CurrentNodeCount--;
+				// The count drops only when a shown host was removed.
+				if (shown)
+					m_CurrentNodeCount--;
 			}
 
 			CustomTrace.GetInstance().TraceCodeExit(

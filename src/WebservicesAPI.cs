@@ -221,12 +221,15 @@ namespace Fenvovo.ClientAce.BrowseControls
 				if (node != null)
 				{
 					// Clearing the parent's children also removes the add-webservice placeholder,
-					// which only GetChildren recreates.
+					// so it is added again; the new servers go before it.
 					node.RemoveAll();
 					if (m_Parent != null)
 					{
 						m_Parent.Children.RemoveRange(0, m_Parent.Children.Count);
 						m_Parent.TreeNode.Nodes.Clear();
+						TreeNode treeNode = new TreeNode(AddWebserviceText, 27, 27);
+						treeNode.Tag = AddWebserviceText;
+						m_Parent.TreeNode.Nodes.Add(treeNode);
 					}
 				}
 				// A null value throws here. Each URL is saved separately when m_SaveChanges is

@@ -43,6 +43,11 @@ namespace BrowseControls.Tests
         public void Dispose()
         {
             Form.Dispose();
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", null);
+            foreach (string name in new[] { "ServerBrowser.config.xml", "ItemBrowser.config.xml" })
+            {
+                if (Directory.Exists(SettingsFile(name))) Directory.Delete(SettingsFile(name));
+            }
             DeleteSettings();
             Directory.Delete(Folder, true);
         }
@@ -50,6 +55,16 @@ namespace BrowseControls.Tests
         protected static string SettingsFile(string name)
         {
             return Path.Combine(Application.StartupPath, name);
+        }
+
+        /// <summary>
+        /// A folder takes the settings file's place in the startup folder, so it can be neither
+        /// read nor created there, and the application data folder is the test's own folder.
+        /// </summary>
+        protected void RefuseStartupFolder(string name)
+        {
+            Directory.CreateDirectory(SettingsFile(name));
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Folder);
         }
 
         private static void DeleteSettings()
