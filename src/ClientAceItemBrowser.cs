@@ -470,6 +470,8 @@ namespace Fenvovo.ClientAce.BrowseControls
             {
                 try
                 {
+                    CertificateConfiguration.Instance.ConfigurationChanged -=
+                        new CertificateConfiguration.CertConfChangedHandler(certificateConfigurationChanged);
                     foreach (DaServerMgt mgt in m_Servers.Values)
                     {
                         mgt.ServerStateChanged -= new DaServerMgt.ServerStateChangedEventHandler(server_ServerStateChanged);
@@ -933,8 +935,8 @@ namespace Fenvovo.ClientAce.BrowseControls
                 }
                 node.Name = node.DisplayNameWithHost;
                 treeView.Nodes.Add(node.TreeNode);
-                // Both maps are filled only after the node is in the tree. A failure before this
-                // point leaves the URL in m_Servers but not in the handle maps.
+                // Both maps are filled only after the node is in the tree. After a failure before this
+                // point the catch below takes the URL out of m_Servers again.
                 m_ServerNodes.Add(m_ClientHandle, node.TreeNode);
                 m_ClientHandles.Add(opcUrl, m_ClientHandle);
                 m_ClientHandle++;
@@ -952,6 +954,11 @@ namespace Fenvovo.ClientAce.BrowseControls
                     (exception.InnerException == null ? "" : exception.InnerException.Message),
                     (exception.InnerException == null ? "" : exception.InnerException.StackTrace));
 
+                // A URL that got no client handle is forgotten, so it can be added again.
+                if (!m_ClientHandles.ContainsKey(opcUrl))
+                {
+                    m_Servers.Remove(opcUrl);
+                }
                 if (node != null)
                 {
                     node.ImageIndex = GetIconIndex(opcUrl.Type, ServerIcon.ERROR);
@@ -1029,6 +1036,9 @@ namespace Fenvovo.ClientAce.BrowseControls
             {
                 foreach (DaServerMgt mgt in m_Servers.Values)
                 {
+                    // Detached first, so a state change of the old server cannot reach the new
+                    // server's node, which gets the same client handle.
+                    mgt.ServerStateChanged -= new DaServerMgt.ServerStateChangedEventHandler(server_ServerStateChanged);
                     if (mgt.IsConnected)
                     {
                         mgt.Disconnect();
@@ -2541,11 +2551,12 @@ namespace Fenvovo.ClientAce.BrowseControls
 
 		/// <summary>
 		/// Writes an ItemBrowser root with an empty CertificateThumbprint element, so that
-		/// SaveThumbprint later finds the element it replaces. The root is appended to the shared
-		/// m_PersistentDoc, and an exception from the file write goes to the caller.
+		/// SaveThumbprint later finds the element it replaces. The shared m_PersistentDoc is emptied
+		/// and gets the new root, and an exception from the file write goes to the caller.
 		/// </summary>
 		private void CreateNewPersistentFile(string fileName)
 		{
+			m_PersistentDoc.RemoveAll();
 			XmlElement root = m_PersistentDoc.CreateElement("ItemBrowser");
 			m_PersistentDoc.AppendChild(root);
 			XmlElement certThumbprint = m_PersistentDoc.CreateElement("CertificateThumbprint");

@@ -223,6 +223,7 @@ namespace Fenvovo.ClientAce.BrowseControls
 								userIdentityTokenUserPassword.UserName = view.Username;
 								userIdentityTokenUserPassword.Password = view.Password;
 							}
+							view.Dispose();
 							connectInfo.UserIdentity = userIdentityTokenUserPassword;
 						}
 						else
@@ -664,10 +665,12 @@ namespace Fenvovo.ClientAce.BrowseControls
 							// convert value to string
 							System.Text.StringBuilder strBuilder = new System.Text.StringBuilder(); 
 							strBuilder.Append("{ ");
-							for(int j=0;j<((System.Array)val).Length;j++)
+							// The enumerator walks every element of any rank; a null one shows empty.
+							int j = 0;
+							foreach(object element in (System.Array)val)
 							{
-								strBuilder.Append(((System.Array)val).GetValue(j).ToString());
-								if(j<((System.Array)val).Length-1)
+								strBuilder.Append(Convert.ToString(element));
+								if(++j<((System.Array)val).Length)
 									strBuilder.Append(" | ");
 							}
 							strBuilder.Append(" }");

@@ -178,6 +178,7 @@ namespace BrowseControls.Tests
         public void TheKeptThumbprintComesBeforeTheApplicationUriInTheNextBrowser()
         {
             PutPairs();
+            RefuseStartupFolder("ItemBrowser.config.xml");
             CertificateConfiguration.setCertificateSource("pairs", WinStoreLocation.CurrentUser, "urn:first");
             ClientAceItemBrowser browser = NewItemBrowser();
             browser.AddServer(SecuredUrl());
@@ -190,6 +191,7 @@ namespace BrowseControls.Tests
             Assert.Equal(First.Value.Thumbprint, Browse(browser, SecuredUrl()));
             Assert.Equal(First.Value.Thumbprint, CertificateConfiguration.ClientCertificateThumbprint);
             Assert.Equal("urn:first", CertificateConfiguration.ApplicationURI);
+            Assert.Contains(BitConverter.ToString(First.Value.Thumbprint), File.ReadAllText(Path.Combine(Folder, "ItemBrowser.config.xml")));
         }
 
         [Fact]

@@ -170,10 +170,12 @@ namespace Fenvovo.ClientAce.OpcCmn
         private static void OnConfigurationChanged()
         {
             // Subscribers run on the caller's thread after the lock is released, so they can read
-            // the properties without deadlocking.
-            if (Instance.ConfigurationChanged != null)
+            // the properties without deadlocking. The field is read once, so another thread that
+            // clears it in between cannot make this call fail.
+            CertConfChangedHandler configurationChanged = Instance.ConfigurationChanged;
+            if (configurationChanged != null)
             {
-                Instance.ConfigurationChanged();
+                configurationChanged();
             }
         }
 
