@@ -70,8 +70,8 @@ namespace Fenvovo.ClientAce.BrowseControls
             // Any exception while reading or applying the configuration lands in the catch below,
             // which nulls all three static trace sources. After that the BrowseControls,
             // OpcConnector and Common properties return null, so every caller must pass them
-            // through a null check. TraceCode handles this, but SetTraceLevel, GetTraceLevel and
-            // SetOutputWindow do not.
+            // through a null check, as the trace hooks, SetTraceLevel, GetTraceLevel and
+            // SetOutputWindow do.
             try
             {
                 XmlDocument xmlDocument = new XmlDocument();
@@ -132,7 +132,7 @@ namespace Fenvovo.ClientAce.BrowseControls
                         string fileName = node.Attributes["initializeData"] == null ? "" : node.Attributes["initializeData"].Value;
 
                         // A FileListener without initializeData is skipped entirely. Any source
-                        // that later names FileListener then fails the dictionary lookup in
+                        // that later names FileListener then gets no listener for it from
                         // GetListenerByName.
                         if (fileName == "")
                         {
@@ -224,19 +224,26 @@ namespace Fenvovo.ClientAce.BrowseControls
                         continue;
                     }
 
-                    // An unknown source name yields null, and the Switch assignment then throws,
-                    // which disables all tracing.
+                    // An unknown source name yields null; that source is skipped.
                     TraceSource source = GetSourceByName(node.Attributes["name"].Value);
+                    if (source == null)
+                    {
+                        continue;
+                    }
 
-                    // An unknown switch name, or a switch absent from the switches section,
-                    // assigns null as the source's switch.
-                    source.Switch = GetSwitchByName(node.Attributes["switchName"].Value);
+                    // An unknown switch name, or a switch absent from the switches section, yields
+                    // null; the source then keeps its own switch.
+                    SourceSwitch sourceSwitch = GetSwitchByName(node.Attributes["switchName"].Value);
+                    if (sourceSwitch != null)
+                    {
+                        source.Switch = sourceSwitch;
+                    }
 
-                    // This return, not continue, stops configuring every later source once one
-                    // source has no child element.
+                    // A source without a child element gets no listeners; the later sources are
+                    // still configured.
                     if (node.ChildNodes.Count == 0 || node.ChildNodes[0] == null)
                     {
-                        return; 
+                        continue; 
                     }
 
                     // Only the first child of each source is taken as its listeners list, so a
@@ -249,8 +256,7 @@ namespace Fenvovo.ClientAce.BrowseControls
                         }
 
                         // Naming a listener that was never added to the dictionary, such as a
-                        // skipped FileListener, throws KeyNotFoundException here rather than
-                        // returning null.
+                        // skipped FileListener, gives null, so it is left out.
                         TraceListener listener = GetListenerByName(listenerNode.Attributes["name"].Value);
 
                         if (listener != null)
@@ -263,9 +269,8 @@ namespace Fenvovo.ClientAce.BrowseControls
             }
             catch
             {
-                // Nulling the sources is the signal that tracing is off. The trace hooks check for
-                // null, but SetTraceLevel, GetTraceLevel and SetOutputWindow would throw a
-                // NullReferenceException.
+                // Nulling the sources is the signal that tracing is off. The trace hooks,
+                // SetTraceLevel, GetTraceLevel and SetOutputWindow check for null.
                 tsBrowseControls = null;
                 tsCommon = null;
                 tsOpcConnector = null;
@@ -290,14 +295,15 @@ namespace Fenvovo.ClientAce.BrowseControls
         }
         private TraceListener GetListenerByName(string name)
         {
+            TraceListener listener;
             switch (name)
             {
                 case "DebugListener":
-                    // The indexer throws when the listener was not created during parsing. Only
-                    // unrecognised names return null.
-                    return m_Listeners["DebugListener"];
                 case "FileListener":
-                    return m_Listeners["FileListener"];
+                    // A listener that was not created during parsing gives null, as an
+                    // unrecognised name does.
+                    m_Listeners.TryGetValue(name, out listener);
+                    return listener;
                 default:
                     return null;
             }
@@ -483,6 +489,11 @@ namespace Fenvovo.ClientAce.BrowseControls
         {		
             // Handlers are attached only to notify listeners whose OutputWindowSet is false.
             // Calling this twice while that flag stays false subscribes the same handler twice.
+            // With tracing off (the sources null) there is nothing to attach to.
+            if (BrowseControls == null)
+            {
+                return;
+            }
             foreach (TraceListener listener in BrowseControls.Listeners)
             {
                 NotifyTraceListener notifyListener = listener as NotifyTraceListener;
@@ -520,8 +531,11 @@ namespace Fenvovo.ClientAce.BrowseControls
         /// <param name="CommonLevel">Trace level for common methods</param>
         public void SetTraceLevel(SourceLevels BrowseControlsLevel, SourceLevels OpcConnectorLevel, SourceLevels CommonLevel)
         {
-            // This assumes parsing succeeded and each source received a switch. A null source or
-            // switch throws here.
+            // With tracing off (the sources null) there is no level to set.
+            if (tsBrowseControls == null)
+            {
+                return;
+            }
             tsBrowseControls.Switch.Level = BrowseControlsLevel;
             tsOpcConnector.Switch.Level = OpcConnectorLevel;
             tsCommon.Switch.Level = CommonLevel;
@@ -535,8 +549,12 @@ namespace Fenvovo.ClientAce.BrowseControls
         /// <param name="CommonLevel">Trace level for common methods</param>
         public void GetTraceLevel(out SourceLevels BrowseControlsLevel, out SourceLevels OpcConnectorLevel, out SourceLevels CommonLevel)
         {
-            // This has the same precondition as SetTraceLevel: every source and its switch must be
-            // non-null.
+            // With tracing off (the sources null) every level is Off.
+            if (tsBrowseControls == null)
+            {
+                BrowseControlsLevel = OpcConnectorLevel = CommonLevel = SourceLevels.Off;
+                return;
+            }
             BrowseControlsLevel = tsBrowseControls.Switch.Level;
             OpcConnectorLevel = tsOpcConnector.Switch.Level;
             CommonLevel = tsCommon.Switch.Level;	

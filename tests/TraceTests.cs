@@ -105,10 +105,15 @@ namespace BrowseControls.Tests
 
         public static void ControlsWithoutTracing()
         {
-            CustomTrace.GetInstance();
+            CustomTrace trace = CustomTrace.GetInstance();
             ClientAceItemBrowser browser = new ClientAceItemBrowser();
             browser.AddServer("opcda://localhost/StandIn.DaServer.1");
-            bool off = CustomTrace.BrowseControls == null && CustomTrace.OpcConnector == null && CustomTrace.Common == null;
+            trace.SetOutputWindow((sender, args) => { });
+            trace.SetTraceLevel(SourceLevels.All, SourceLevels.All, SourceLevels.All);
+            SourceLevels browse, connector, common;
+            trace.GetTraceLevel(out browse, out connector, out common);
+            bool off = CustomTrace.BrowseControls == null && CustomTrace.OpcConnector == null && CustomTrace.Common == null
+                && browse == SourceLevels.Off && connector == SourceLevels.Off && common == SourceLevels.Off;
             AppDomain.CurrentDomain.SetData("result", off && browser.Servers.Length == 1 ? "ok" : "tracing on or no server");
         }
     }
