@@ -465,7 +465,7 @@ namespace Fenvovo.ClientAce.BrowseControls
             // The placeholder child carries a string tag; F2 and AfterSelect treat string tags as
             // editable entries.
             TreeNode addServer = new TreeNode("<Select to add webservice (press F2 to edit)>", 27, 15);
-            addServer.Tag = "<Select to add webservice (press F2 to edit)>";
+            addServer.Tag = WebservicesAPI.AddWebserviceText;
             webservices.TreeNode.Tag = webservices;
             webservices.TreeNode.Nodes.Add(addServer);
             treeView.Nodes.Add(webservices.TreeNode);
