@@ -43,7 +43,7 @@ namespace Fenvovo.ClientAce.BrowseControls
                 .TraceCodeEntry(
                 CustomTrace.BrowseControls,
                 System.Diagnostics.TraceEventType.Verbose,
-                0,
+                CustomTrace.NoEventId,
                 "APIManager::InitializeHostNodeAPI",
                 "browseChildren: {0}, browseStatus: {1}, browseCapabilities: {2}",
                 browseChildren.ToString(), browseStatus.ToString(), browseCapabilities.ToString());
@@ -54,7 +54,7 @@ namespace Fenvovo.ClientAce.BrowseControls
                 .TraceCodeExit(
                 CustomTrace.BrowseControls,
                 System.Diagnostics.TraceEventType.Verbose,
-                0,
+                CustomTrace.NoEventId,
                 "APIManager::InitializeHostNodeAPI");
             #endregion
         }
@@ -69,7 +69,7 @@ namespace Fenvovo.ClientAce.BrowseControls
                 .TraceCodeEntry(
                 CustomTrace.BrowseControls,
                 System.Diagnostics.TraceEventType.Verbose,
-                0,
+                CustomTrace.NoEventId,
                 "APIManager::InitializeNetAPI");
             #endregion
             m_NetAPI = new NetAPI(categories);
@@ -78,7 +78,7 @@ namespace Fenvovo.ClientAce.BrowseControls
                 .TraceCodeExit(
                 CustomTrace.BrowseControls,
                 System.Diagnostics.TraceEventType.Verbose,
-                0,
+                CustomTrace.NoEventId,
                 "APIManager::InitializeNetAPI");
             #endregion
         }

@@ -434,7 +434,7 @@ namespace Fenvovo.ClientAce.BrowseControls
         public ClientAceItemBrowser()
         {
             CustomTrace.GetInstance().TraceCodeEntry(
-                CustomTrace.BrowseControls, System.Diagnostics.TraceEventType.Verbose,0,
+                CustomTrace.BrowseControls, System.Diagnostics.TraceEventType.Verbose,CustomTrace.NoEventId,
                 "ItemBrowser::OPCItemBrowser");
 
             InitializeComponent();
@@ -449,7 +449,7 @@ namespace Fenvovo.ClientAce.BrowseControls
             m_AddServerMenuItem = new MenuItem("Add Server", new EventHandler(OnMenuItemAddServerClicked));
 
             CustomTrace.GetInstance().TraceCodeExit(
-                CustomTrace.BrowseControls,System.Diagnostics.TraceEventType.Verbose,0,
+                CustomTrace.BrowseControls,System.Diagnostics.TraceEventType.Verbose,CustomTrace.NoEventId,
                 "ItemBrowser::OPCItemBrowser");
 
 			CertificateConfiguration.Instance.ConfigurationChanged +=
@@ -488,7 +488,7 @@ namespace Fenvovo.ClientAce.BrowseControls
                 }
                 catch (Exception exception)
                 {
-                    CustomTrace.GetInstance().TraceCode(CustomTrace.BrowseControls,System.Diagnostics.TraceEventType.Error,0,
+                    CustomTrace.GetInstance().TraceCode(CustomTrace.BrowseControls,System.Diagnostics.TraceEventType.Error,CustomTrace.NoEventId,
                         "ItemBrowser::Dispose","{0} ex.Message : {1} , ex.StackTrace : {2} , InnerException {3} InnerException.Message : {4} , InnerException.StackTrace : {5}",
                         exception.GetType().Name ,exception.Message , exception.StackTrace,
                         (exception.InnerException == null ? "" : exception.InnerException.GetType().Name),
@@ -947,7 +947,7 @@ namespace Fenvovo.ClientAce.BrowseControls
             }
             catch (Exception exception)
             {
-                CustomTrace.GetInstance().TraceCode(CustomTrace.BrowseControls,System.Diagnostics.TraceEventType.Error, 0,
+                CustomTrace.GetInstance().TraceCode(CustomTrace.BrowseControls,System.Diagnostics.TraceEventType.Error, CustomTrace.NoEventId,
                     "ItemBrowser::CreateRootNode", "{0} ex.Message : {1} , ex.StackTrace : {2} , InnerException {3} InnerException.Message : {4} , InnerException.StackTrace : {5}",
                     exception.GetType().Name, exception.Message, exception.StackTrace,
                     (exception.InnerException == null ? "" : exception.InnerException.GetType().Name),
@@ -975,7 +975,7 @@ namespace Fenvovo.ClientAce.BrowseControls
 
         public void AddServer(string server)
         {
-            CustomTrace.GetInstance().TraceCodeEntry(CustomTrace.BrowseControls,System.Diagnostics.TraceEventType.Verbose,0,
+            CustomTrace.GetInstance().TraceCodeEntry(CustomTrace.BrowseControls,System.Diagnostics.TraceEventType.Verbose,CustomTrace.NoEventId,
                 "OPCItemBrowser::AddServer", "Server: {0}", server);
 
             if (server.StartsWith("opcdx"))
@@ -985,7 +985,7 @@ namespace Fenvovo.ClientAce.BrowseControls
 
             AddServer(new OpcUrl(server));
 
-            CustomTrace.GetInstance().TraceCodeExit(CustomTrace.BrowseControls, System.Diagnostics.TraceEventType.Verbose, 0,
+            CustomTrace.GetInstance().TraceCodeExit(CustomTrace.BrowseControls, System.Diagnostics.TraceEventType.Verbose, CustomTrace.NoEventId,
                 "OPCItemBrowser::AddServer");
         }
 
@@ -1149,7 +1149,7 @@ namespace Fenvovo.ClientAce.BrowseControls
             }
             catch (Exception exception)
             {
-                CustomTrace.GetInstance().TraceCode(CustomTrace.BrowseControls,System.Diagnostics.TraceEventType.Error,0,
+                CustomTrace.GetInstance().TraceCode(CustomTrace.BrowseControls,System.Diagnostics.TraceEventType.Error,CustomTrace.NoEventId,
                     "ItemBrowser::DisconnectSelectedServer", "{0} ex.Message : {1} , ex.StackTrace : {2} , InnerException {3} InnerException.Message : {4} , InnerException.StackTrace : {5}",
                     exception.GetType().Name ,exception.Message , exception.StackTrace,
                     (exception.InnerException == null ? "" : exception.InnerException.GetType().Name),
@@ -1180,7 +1180,7 @@ namespace Fenvovo.ClientAce.BrowseControls
                     }
                     catch (Exception exception)
                     {
-                        CustomTrace.GetInstance().TraceCode(CustomTrace.BrowseControls,System.Diagnostics.TraceEventType.Error,0,
+                        CustomTrace.GetInstance().TraceCode(CustomTrace.BrowseControls,System.Diagnostics.TraceEventType.Error,CustomTrace.NoEventId,
                             "ItemBrowser::DisconnectAll", "{0} ex.Message : {1} , ex.StackTrace : {2} , InnerException {3} InnerException.Message : {4} , InnerException.StackTrace : {5}",
                             exception.GetType().Name ,exception.Message , exception.StackTrace,
                             (exception.InnerException == null ? "" : exception.InnerException.GetType().Name),
@@ -1224,7 +1224,7 @@ namespace Fenvovo.ClientAce.BrowseControls
                         }
                         catch (Exception exception)
                         {
-                            CustomTrace.GetInstance().TraceCode(CustomTrace.BrowseControls,System.Diagnostics.TraceEventType.Error,0,
+                            CustomTrace.GetInstance().TraceCode(CustomTrace.BrowseControls,System.Diagnostics.TraceEventType.Error,CustomTrace.NoEventId,
                                 "ItemBrowser::Disconnect", "{0} ex.Message : {1} , ex.StackTrace : {2} , InnerException {3} InnerException.Message : {4} , InnerException.StackTrace : {5}",
                                 exception.GetType().Name ,exception.Message , exception.StackTrace,
                                 (exception.InnerException == null ? "" : exception.InnerException.GetType().Name),
@@ -1576,7 +1576,7 @@ namespace Fenvovo.ClientAce.BrowseControls
             }
             catch (Exception exception)
             {
-                CustomTrace.GetInstance().TraceCode(CustomTrace.BrowseControls,System.Diagnostics.TraceEventType.Error,0,
+                CustomTrace.GetInstance().TraceCode(CustomTrace.BrowseControls,System.Diagnostics.TraceEventType.Error,CustomTrace.NoEventId,
                     "ItemBrowser::treeView_BeforeExpand",
                     "{0} ex.Message : {1} , ex.StackTrace : {2} , InnerException {3} InnerException.Message : {4} , InnerException.StackTrace : {5}",
                     exception.GetType().Name, exception.Message, exception.StackTrace,
@@ -1757,7 +1757,7 @@ namespace Fenvovo.ClientAce.BrowseControls
             }
             catch (Exception exception)
             {
-                CustomTrace.GetInstance().TraceCode(CustomTrace.BrowseControls,System.Diagnostics.TraceEventType.Error,0,
+                CustomTrace.GetInstance().TraceCode(CustomTrace.BrowseControls,System.Diagnostics.TraceEventType.Error,CustomTrace.NoEventId,
                     "ItemBrowser::treeView_AfterSelect", "{0} ex.Message : {1} , ex.StackTrace : {2} , InnerException {3} InnerException.Message : {4} , InnerException.StackTrace : {5}",
                     exception.GetType().Name ,exception.Message , exception.StackTrace,
                     (exception.InnerException == null ? "" : exception.InnerException.GetType().Name),
@@ -2158,7 +2158,7 @@ namespace Fenvovo.ClientAce.BrowseControls
                     }
                     break;
                 default:
-                    CustomTrace.GetInstance().TraceCode(CustomTrace.BrowseControls,System.Diagnostics.TraceEventType.Error,0,
+                    CustomTrace.GetInstance().TraceCode(CustomTrace.BrowseControls,System.Diagnostics.TraceEventType.Error,CustomTrace.NoEventId,
                         "ItemBrowser::GetIconIndex", "Server icon {0} is undefined.", serverIcon);
                     break;
             }

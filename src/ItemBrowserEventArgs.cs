@@ -40,7 +40,7 @@ namespace Fenvovo.ClientAce.BrowseControls
                 .TraceCodeEntry(
                 CustomTrace.BrowseControls,
                 System.Diagnostics.TraceEventType.Verbose,
-                0,
+                CustomTrace.NoEventId,
                 "ItemBrowserEventArgs::ItemBrowserEventArgs",
                 "url: {0}, currentServerCount: {1}",
                 url.Url, currentServerCount.ToString());
@@ -54,7 +54,7 @@ namespace Fenvovo.ClientAce.BrowseControls
                 .TraceCodeExit(
                 CustomTrace.BrowseControls,
                 System.Diagnostics.TraceEventType.Verbose,
-                0,
+                CustomTrace.NoEventId,
                 "ItemBrowserEventArgs::ItemBrowserEventArgs");
             #endregion
         }
@@ -70,7 +70,7 @@ namespace Fenvovo.ClientAce.BrowseControls
                 .TraceCodeEntry(
                 CustomTrace.BrowseControls,
                 System.Diagnostics.TraceEventType.Verbose,
-                0,
+                CustomTrace.NoEventId,
                 "ItemBrowserEventArgs::ItemBrowserEventArgs",
                 "urlCount: {0}, currentServerCount: {1}",
                 urls.Length.ToString(), currentServerCount.ToString());
@@ -82,7 +82,7 @@ namespace Fenvovo.ClientAce.BrowseControls
                 .TraceCodeExit(
                 CustomTrace.BrowseControls,
                 System.Diagnostics.TraceEventType.Verbose,
-                0,
+                CustomTrace.NoEventId,
                 "ItemBrowserEventArgs::ItemBrowserEventArgs");
             #endregion
         }

@@ -116,7 +116,7 @@ namespace Fenvovo.ClientAce.BrowseControls
 								bool browseCapabilities)
 		{
             CustomTrace.GetInstance().TraceCodeEntry(CustomTrace.BrowseControls, TraceEventType.Verbose,
-                                                     0, "RecentlyUsedServersAPI::RecentlyUsedServersAPI",
+                                                     CustomTrace.NoEventId, "RecentlyUsedServersAPI::RecentlyUsedServersAPI",
                                                      "xmlDocument: {0}, fileName: {1}, saveChanges: {2}, maxCount: {3}, browseChildren: {4}, browseStatus: {5}, browseCapabilities: {6}",
                                                      document.Name, fileName, saveChanges.ToString(), maxCount.ToString(),
                                                      browseChildren.ToString(), browseStatus.ToString(), browseCapabilities.ToString());
@@ -128,7 +128,7 @@ namespace Fenvovo.ClientAce.BrowseControls
 			this.m_SaveChanges = saveChanges;
 			this.m_RecentlyUsedServersCount = maxCount;
             CustomTrace.GetInstance().TraceCodeExit(CustomTrace.BrowseControls, TraceEventType.Verbose,
-                                                    0, "RecentlyUsedServersAPI::RecentlyUsedServersAPI");
+                                                    CustomTrace.NoEventId, "RecentlyUsedServersAPI::RecentlyUsedServersAPI");
 		}
 		#endregion
 
@@ -140,7 +140,7 @@ namespace Fenvovo.ClientAce.BrowseControls
 		public void GetChildren(TreeNodeBase parent)
 		{
             CustomTrace.GetInstance().TraceCodeEntry(CustomTrace.BrowseControls, TraceEventType.Verbose,
-                                                     0, "RecentlyUsedServersAPI::GetChildren",
+                                                     CustomTrace.NoEventId, "RecentlyUsedServersAPI::GetChildren",
                                                      "Parent: {0}", parent.Name);
 			this.m_Parent = parent;
 			// Existing children are dropped first so a repeated call does not duplicate nodes.
@@ -204,17 +204,17 @@ namespace Fenvovo.ClientAce.BrowseControls
 				}
 			}
             CustomTrace.GetInstance().TraceCodeExit(CustomTrace.BrowseControls, TraceEventType.Verbose,
-                                                    0, "RecentlyUsedServersAPI::GetChildren");
+                                                    CustomTrace.NoEventId, "RecentlyUsedServersAPI::GetChildren");
 		}
 
 		public void SetParent(TreeNodeBase parent)
 		{
             CustomTrace.GetInstance().TraceCodeEntry(CustomTrace.BrowseControls, TraceEventType.Verbose,
-                                                     0, "RecentlyUsedServersAPI::SetParent",
+                                                     CustomTrace.NoEventId, "RecentlyUsedServersAPI::SetParent",
                                                      "Parent: {0}", parent.Name);
 			m_Parent = parent;
             CustomTrace.GetInstance().TraceCodeExit(CustomTrace.BrowseControls, TraceEventType.Verbose,
-                                                    0, "RecentlyUsedServersAPI::SetParent");
+                                                    CustomTrace.NoEventId, "RecentlyUsedServersAPI::SetParent");
 		}
 
 		/// <summary>
@@ -224,7 +224,7 @@ namespace Fenvovo.ClientAce.BrowseControls
 		public void AddServer(OpcUrl opcUrl)
 		{
             CustomTrace.GetInstance().TraceCodeEntry(CustomTrace.BrowseControls, TraceEventType.Verbose,
-                                                     0, "RecentlyUsedServersAPI::AddServer");
+                                                     CustomTrace.NoEventId, "RecentlyUsedServersAPI::AddServer");
 			XmlNode recentlyUsedNode = this.m_Document.SelectSingleNode(RecentlyUsedServersNodeAbsolut);
 			// The container is created when missing, but it is only attached when the document has
 			// a root element.
@@ -276,7 +276,7 @@ namespace Fenvovo.ClientAce.BrowseControls
                     (opcUrl.SecurityPolicyUri == tmpSecurityPolicyUri) && 
                     (opcUrl.MessageSecurityMode == tmpMessageSecurityMode))
 				{
-                    CustomTrace.GetInstance().TraceCode(CustomTrace.BrowseControls, TraceEventType.Information, 0,
+                    CustomTrace.GetInstance().TraceCode(CustomTrace.BrowseControls, TraceEventType.Information, CustomTrace.NoEventId,
 														"RecentlyUsedServersAPI::AddServer",
 														"Server with url {0} exists.", currentServerUrl);
 					tmpServer = server;
@@ -363,7 +363,7 @@ namespace Fenvovo.ClientAce.BrowseControls
 				m_Document.Save(m_FileName);
 			}
             CustomTrace.GetInstance().TraceCodeExit(CustomTrace.BrowseControls, TraceEventType.Verbose,
-                                                    0, "RecentlyUsedServersAPI::AddServer");
+                                                    CustomTrace.NoEventId, "RecentlyUsedServersAPI::AddServer");
 		}
 
 		/// <summary>
@@ -372,12 +372,12 @@ namespace Fenvovo.ClientAce.BrowseControls
 		public void AddServer(string url)
 		{
             CustomTrace.GetInstance().TraceCodeEntry(CustomTrace.BrowseControls, TraceEventType.Verbose,
-                                                     0, "RecentlyUsedServersAPI::AddServer",
+                                                     CustomTrace.NoEventId, "RecentlyUsedServersAPI::AddServer",
                                                      "url: {0}", url);
             OpcUrl opcUrl = new OpcUrl(url);
 			AddServer(opcUrl);
             CustomTrace.GetInstance().TraceCodeExit(CustomTrace.BrowseControls, TraceEventType.Verbose,
-                                                     0, "RecentlyUsedServersAPI::AddServer");
+                                                     CustomTrace.NoEventId, "RecentlyUsedServersAPI::AddServer");
 		}
 
 		/// <summary>
@@ -386,14 +386,14 @@ namespace Fenvovo.ClientAce.BrowseControls
 		public void AddServer(string [] urls)
 		{
             CustomTrace.GetInstance().TraceCodeEntry(CustomTrace.BrowseControls, TraceEventType.Verbose,
-                                                     0, "RecentlyUsedServersAPI::AddServer");
+                                                     CustomTrace.NoEventId, "RecentlyUsedServersAPI::AddServer");
 			foreach(string url in urls)
 			{
 				OpcUrl opcUrl = new OpcUrl(url);
 				AddServer(opcUrl);
 			}
             CustomTrace.GetInstance().TraceCodeExit(CustomTrace.BrowseControls, TraceEventType.Verbose,
-                                                    0, "RecentlyUsedServersAPI::AddServer");
+                                                    CustomTrace.NoEventId, "RecentlyUsedServersAPI::AddServer");
 		}
 
 		/// <summary>
@@ -403,7 +403,7 @@ namespace Fenvovo.ClientAce.BrowseControls
 		public void RemoveServer(OpcUrl opcUrl)
 		{
             CustomTrace.GetInstance().TraceCodeEntry(CustomTrace.BrowseControls, TraceEventType.Verbose,
-                                                     0, "RecentlyUsedServersAPI::RemoveServer",
+                                                     CustomTrace.NoEventId, "RecentlyUsedServersAPI::RemoveServer",
                                                      "opcUrl: {0}", opcUrl.ToString());
 			XmlNode recentlyUsedNode = this.m_Document.SelectSingleNode(RecentlyUsedServersNodeAbsolut);
 			if(recentlyUsedNode != null)
@@ -435,7 +435,7 @@ namespace Fenvovo.ClientAce.BrowseControls
 				}
 			}
             CustomTrace.GetInstance().TraceCodeExit(CustomTrace.BrowseControls, TraceEventType.Verbose,
-                                                    0, "RecentlyUsedServersAPI::RemoveServer");
+                                                    CustomTrace.NoEventId, "RecentlyUsedServersAPI::RemoveServer");
 		}
 		#endregion
 		#region Other public methods
@@ -445,7 +445,7 @@ namespace Fenvovo.ClientAce.BrowseControls
 		private static string GetName(OpcUrl opcUrl)
 		{
             CustomTrace.GetInstance().TraceCodeEntry(CustomTrace.BrowseControls, TraceEventType.Verbose,
-                                                     0, "RecentlyUsedServersAPI::GetName","OpcUrl: {0}", opcUrl.Url);
+                                                     CustomTrace.NoEventId, "RecentlyUsedServersAPI::GetName","OpcUrl: {0}", opcUrl.Url);
 			string retValue = "";
 			switch(opcUrl.Type)
 			{
@@ -458,7 +458,7 @@ namespace Fenvovo.ClientAce.BrowseControls
 					break;
 			}
             CustomTrace.GetInstance().TraceCodeExit(CustomTrace.BrowseControls, TraceEventType.Verbose,
-                                                    0, "RecentlyUsedServersAPI::GetName");
+                                                    CustomTrace.NoEventId, "RecentlyUsedServersAPI::GetName");
 			return retValue;
 		}
 

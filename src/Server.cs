@@ -172,7 +172,7 @@ namespace Fenvovo.ClientAce.BrowseControls
             : base(parent, url.Url, imageIndex, browseChildren, isRebrowsable, api)
         {
             m_Url = url;
-            CustomTrace.GetInstance().TraceCodeEntry(CustomTrace.BrowseControls, TraceEventType.Verbose, 0x0, "Server::Server", "treeNodeBase: {0}, name: {1}, imageIndex: {2}, browseChildren: {3}, browseStatus: {4}, browseCapabilities: {5}, isRebrowsable: {6}", parent == null ? "" : parent.Name, url.Url, imageIndex.ToString(), browseChildren.ToString(), browseStatus.ToString(), browseCapabilities.ToString(), isRebrowsable.ToString());
+            CustomTrace.GetInstance().TraceCodeEntry(CustomTrace.BrowseControls, TraceEventType.Verbose, CustomTrace.NoEventId, "Server::Server", "treeNodeBase: {0}, name: {1}, imageIndex: {2}, browseChildren: {3}, browseStatus: {4}, browseCapabilities: {5}, isRebrowsable: {6}", parent == null ? "" : parent.Name, url.Url, imageIndex.ToString(), browseChildren.ToString(), browseStatus.ToString(), browseCapabilities.ToString(), isRebrowsable.ToString());
 
             m_BrowseStatus = browseStatus;
             m_BrowseCapabilities = browseCapabilities;
@@ -184,7 +184,7 @@ namespace Fenvovo.ClientAce.BrowseControls
             }
             MenuItems.Add(new MenuItem("Remove Server", new EventHandler(this.menuItemHandlerRemoveServer)));
 
-            CustomTrace.GetInstance().TraceCodeExit(CustomTrace.BrowseControls, TraceEventType.Verbose, 0x0, "Server::Server",new object[] { });
+            CustomTrace.GetInstance().TraceCodeExit(CustomTrace.BrowseControls, TraceEventType.Verbose, CustomTrace.NoEventId, "Server::Server",new object[] { });
         }
 
         /// <summary>

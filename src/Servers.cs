@@ -38,8 +38,8 @@ namespace Fenvovo.ClientAce.BrowseControls
         public COMServer(TreeNodeBase parent, OpcUrl opcUrl, int imageIndex, bool browseChildren, bool browseStatus, bool browseCapabilities, bool isRebrowsable, IBrowseAPI api)
             : base(parent, opcUrl, imageIndex, browseChildren, browseStatus, browseCapabilities, isRebrowsable, api)
         {
-            CustomTrace.GetInstance().TraceCodeEntry(CustomTrace.BrowseControls, TraceEventType.Verbose, 0x0, "COMServer::COMServer", "treeNodeBase: {0}, url: {1}, imageIndex: {2}, browseChildren: {3}, browseStatus: {4}, browseCapabilities: {5}, isRebrowsable: {6}", parent == null ? "" : parent.Name, opcUrl.Url, imageIndex.ToString(), browseChildren.ToString(), browseStatus.ToString(), browseCapabilities.ToString(), isRebrowsable.ToString());
-            CustomTrace.GetInstance().TraceCodeExit(CustomTrace.BrowseControls, TraceEventType.Verbose, 0x0, "COMServer::COMServer", new object[] { });
+            CustomTrace.GetInstance().TraceCodeEntry(CustomTrace.BrowseControls, TraceEventType.Verbose, CustomTrace.NoEventId, "COMServer::COMServer", "treeNodeBase: {0}, url: {1}, imageIndex: {2}, browseChildren: {3}, browseStatus: {4}, browseCapabilities: {5}, isRebrowsable: {6}", parent == null ? "" : parent.Name, opcUrl.Url, imageIndex.ToString(), browseChildren.ToString(), browseStatus.ToString(), browseCapabilities.ToString(), isRebrowsable.ToString());
+            CustomTrace.GetInstance().TraceCodeExit(CustomTrace.BrowseControls, TraceEventType.Verbose, CustomTrace.NoEventId, "COMServer::COMServer", new object[] { });
         }
 	}
 
@@ -48,8 +48,8 @@ namespace Fenvovo.ClientAce.BrowseControls
         public COMServerEx(TreeNodeBase parent, OpcUrl opcUrl, int imageIndex, bool browseChildren, bool browseStatus, bool browseCapabilities, bool isRebrowsable, IBrowseAPI api)
             : base(parent, opcUrl, imageIndex, browseChildren, browseStatus, browseCapabilities, isRebrowsable, api)
         {
-            CustomTrace.GetInstance().TraceCodeEntry(CustomTrace.BrowseControls, TraceEventType.Verbose, 0x0, "COMServerEx::COMServerEx", "treeNodeBase: {0}, url: {1}, imageIndex: {2}, browseChildren: {3}, browseStatus: {4}, browseCapabilities: {5}, isRebrowsable: {6}", parent == null ? "" : parent.Name, opcUrl.Url, imageIndex.ToString(), browseChildren.ToString(), browseStatus.ToString(), browseCapabilities.ToString(), isRebrowsable.ToString());
-            CustomTrace.GetInstance().TraceCodeExit(CustomTrace.BrowseControls, TraceEventType.Verbose, 0x0, "COMServerEx::COMServerEx", new object[] { });
+            CustomTrace.GetInstance().TraceCodeEntry(CustomTrace.BrowseControls, TraceEventType.Verbose, CustomTrace.NoEventId, "COMServerEx::COMServerEx", "treeNodeBase: {0}, url: {1}, imageIndex: {2}, browseChildren: {3}, browseStatus: {4}, browseCapabilities: {5}, isRebrowsable: {6}", parent == null ? "" : parent.Name, opcUrl.Url, imageIndex.ToString(), browseChildren.ToString(), browseStatus.ToString(), browseCapabilities.ToString(), isRebrowsable.ToString());
+            CustomTrace.GetInstance().TraceCodeExit(CustomTrace.BrowseControls, TraceEventType.Verbose, CustomTrace.NoEventId, "COMServerEx::COMServerEx", new object[] { });
         
         }
 	}
@@ -164,7 +164,7 @@ namespace Fenvovo.ClientAce.BrowseControls
 
         public void WNetOpenEnum(object o, TreeNodeBase parent, ServerCategory[] categories)
         {
-            CustomTrace.GetInstance().TraceCodeEntry(CustomTrace.BrowseControls, TraceEventType.Verbose, 0x0, "WNetOpenEnum::WNetOpenEnum");
+            CustomTrace.GetInstance().TraceCodeEntry(CustomTrace.BrowseControls, TraceEventType.Verbose, CustomTrace.NoEventId, "WNetOpenEnum::WNetOpenEnum");
             IntPtr hEnum = IntPtr.Zero;
             IntPtr lpBuff = IntPtr.Zero;
             try
@@ -237,7 +237,7 @@ namespace Fenvovo.ClientAce.BrowseControls
             {
                 // Exceptions are traced, not rethrown; children added before the failure stay on
                 // the parent.
-                CustomTrace.GetInstance().TraceCode(CustomTrace.BrowseControls, TraceEventType.Error, 0x0, "WNetOpenEnum::WNetOpenEnum", "{0} ex.Message : {1} , ex.StackTrace : {2} , InnerException {3} InnerException.Message : {4} , InnerException.StackTrace : {5}", ex.GetType().Name, ex.Message, ex.StackTrace, ex.InnerException == null ? string.Empty : ex.InnerException.GetType().Name, ex.InnerException == null ? string.Empty : ex.InnerException.Message, ex.InnerException == null ? string.Empty : ex.InnerException.StackTrace);
+                CustomTrace.GetInstance().TraceCode(CustomTrace.BrowseControls, TraceEventType.Error, CustomTrace.NoEventId, "WNetOpenEnum::WNetOpenEnum", "{0} ex.Message : {1} , ex.StackTrace : {2} , InnerException {3} InnerException.Message : {4} , InnerException.StackTrace : {5}", ex.GetType().Name, ex.Message, ex.StackTrace, ex.InnerException == null ? string.Empty : ex.InnerException.GetType().Name, ex.InnerException == null ? string.Empty : ex.InnerException.Message, ex.InnerException == null ? string.Empty : ex.InnerException.StackTrace);
             }
             finally
             {
@@ -249,7 +249,7 @@ namespace Fenvovo.ClientAce.BrowseControls
                     System.Runtime.InteropServices.Marshal.FreeHGlobal(lpBuff);
                 }
             }
-            CustomTrace.GetInstance().TraceCodeExit(CustomTrace.BrowseControls, TraceEventType.Verbose, 0x0, "WNetOpenEnum::WNetOpenEnum",new object[] {});
+            CustomTrace.GetInstance().TraceCodeExit(CustomTrace.BrowseControls, TraceEventType.Verbose, CustomTrace.NoEventId, "WNetOpenEnum::WNetOpenEnum",new object[] {});
         }
     }
 }

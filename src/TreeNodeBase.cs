@@ -235,7 +235,7 @@ namespace Fenvovo.ClientAce.BrowseControls
 
 		protected TreeNodeBase (TreeNodeBase parent, string name, int imageIndex, bool hasChildren, bool isRebrowsable, IBrowseAPI api)
 		{
-            CustomTrace.GetInstance().TraceCodeEntry(CustomTrace.BrowseControls, TraceEventType.Verbose, 0x0, "TreeNodeBase::TreeNodeBase", "treeNodeBase: {0}, name: {1}, imageIndex: {2}, hasChildren: {3}, isRebrowsable: {4}", parent == null ? "" : parent.Name, name, imageIndex.ToString(), hasChildren.ToString(), isRebrowsable.ToString());
+            CustomTrace.GetInstance().TraceCodeEntry(CustomTrace.BrowseControls, TraceEventType.Verbose, CustomTrace.NoEventId, "TreeNodeBase::TreeNodeBase", "treeNodeBase: {0}, name: {1}, imageIndex: {2}, hasChildren: {3}, isRebrowsable: {4}", parent == null ? "" : parent.Name, name, imageIndex.ToString(), hasChildren.ToString(), isRebrowsable.ToString());
 			m_Parent = parent;
 			m_Name = name;
 			m_ImageIndex = imageIndex;
@@ -249,7 +249,7 @@ namespace Fenvovo.ClientAce.BrowseControls
                 m_MenuItems.Add(m_MenuItemRebrowse);
             }
 
-            CustomTrace.GetInstance().TraceCodeExit(CustomTrace.BrowseControls, TraceEventType.Verbose, 0x0, "TreeNodeBase::TreeNodeBase", new object[] { });
+            CustomTrace.GetInstance().TraceCodeExit(CustomTrace.BrowseControls, TraceEventType.Verbose, CustomTrace.NoEventId, "TreeNodeBase::TreeNodeBase", new object[] { });
         }
 
         public virtual void menuItemHandlerRebrowse(object sender, EventArgs args)
@@ -275,7 +275,7 @@ namespace Fenvovo.ClientAce.BrowseControls
         /// </summary>
         public void BrowseChildren()
 		{
-            CustomTrace.GetInstance().TraceCodeEntry(CustomTrace.BrowseControls, TraceEventType.Verbose, 0x0, "TreeNodeBase::BrowseChildren");
+            CustomTrace.GetInstance().TraceCodeEntry(CustomTrace.BrowseControls, TraceEventType.Verbose, CustomTrace.NoEventId, "TreeNodeBase::BrowseChildren");
 			if (m_HasChildren)
 			{
                 if (m_API != null && m_ChildrenBrowsed == false)
@@ -287,7 +287,7 @@ namespace Fenvovo.ClientAce.BrowseControls
 				}
 			}
 
-            CustomTrace.GetInstance().TraceCodeExit(CustomTrace.BrowseControls, TraceEventType.Verbose, 0x0, "TreeNodeBase::BrowseChildren", new object[] { });
+            CustomTrace.GetInstance().TraceCodeExit(CustomTrace.BrowseControls, TraceEventType.Verbose, CustomTrace.NoEventId, "TreeNodeBase::BrowseChildren", new object[] { });
         }
 
         /// <summary>
@@ -296,25 +296,25 @@ namespace Fenvovo.ClientAce.BrowseControls
         /// </summary>
         public void AddChild(TreeNodeBase child, bool showInTree)
         {
-            CustomTrace.GetInstance().TraceCodeEntry(CustomTrace.BrowseControls, TraceEventType.Verbose, 0x0, "TreeNodeBase::AddChild", "child: {0}, showInTree: {1}", child.m_Name, showInTree.ToString());
+            CustomTrace.GetInstance().TraceCodeEntry(CustomTrace.BrowseControls, TraceEventType.Verbose, CustomTrace.NoEventId, "TreeNodeBase::AddChild", "child: {0}, showInTree: {1}", child.m_Name, showInTree.ToString());
             RemoveDummy();
             m_Children.Add(child);
 
             if (showInTree)
                 TreeNode.Nodes.Add(child.TreeNode);
 
-            CustomTrace.GetInstance().TraceCodeExit(CustomTrace.BrowseControls, TraceEventType.Verbose, 0x0, "TreeNodeBase::AddChild", new object[] { });
+            CustomTrace.GetInstance().TraceCodeExit(CustomTrace.BrowseControls, TraceEventType.Verbose, CustomTrace.NoEventId, "TreeNodeBase::AddChild", new object[] { });
         }
 
         public void AddChild(TreeNodeBase child, int index)
         {
-            CustomTrace.GetInstance().TraceCodeEntry(CustomTrace.BrowseControls, TraceEventType.Verbose, 0x0, "TreeNodeBase::AddChild", "child: {0}, index: {1}", child.m_Name, index.ToString());
+            CustomTrace.GetInstance().TraceCodeEntry(CustomTrace.BrowseControls, TraceEventType.Verbose, CustomTrace.NoEventId, "TreeNodeBase::AddChild", "child: {0}, index: {1}", child.m_Name, index.ToString());
             RemoveDummy();
             // The index counts displayed nodes; Children takes the same place, so both orders stay
             // aligned.
             m_Children.Insert(index, child);
             TreeNode.Nodes.Insert(index, child.TreeNode);
-            CustomTrace.GetInstance().TraceCodeExit(CustomTrace.BrowseControls, TraceEventType.Verbose, 0x0, "TreeNodeBase::AddChild", new object[] { });
+            CustomTrace.GetInstance().TraceCodeExit(CustomTrace.BrowseControls, TraceEventType.Verbose, CustomTrace.NoEventId, "TreeNodeBase::AddChild", new object[] { });
         }
 
         /// <summary>
@@ -322,7 +322,7 @@ namespace Fenvovo.ClientAce.BrowseControls
         /// </summary>
         public void ClearChildren(bool addDummy)
 		{
-            CustomTrace.GetInstance().TraceCodeEntry(CustomTrace.BrowseControls, TraceEventType.Verbose, 0x0, "TreeNodeBase::ClearChildren", "addDummy: {0}", addDummy.ToString());
+            CustomTrace.GetInstance().TraceCodeEntry(CustomTrace.BrowseControls, TraceEventType.Verbose, CustomTrace.NoEventId, "TreeNodeBase::ClearChildren", "addDummy: {0}", addDummy.ToString());
             m_Children = new TreeNodeBases();
 			ChildrenBrowsed = false;
             int i = 0;
@@ -345,7 +345,7 @@ namespace Fenvovo.ClientAce.BrowseControls
 				m_TreeNode.Collapse();
 			}
 
-            CustomTrace.GetInstance().TraceCodeExit(CustomTrace.BrowseControls, TraceEventType.Verbose, 0x0, "TreeNodeBase::ClearChildren", new object[] { });
+            CustomTrace.GetInstance().TraceCodeExit(CustomTrace.BrowseControls, TraceEventType.Verbose, CustomTrace.NoEventId, "TreeNodeBase::ClearChildren", new object[] { });
         }
 
         /// <summary>
@@ -353,12 +353,12 @@ namespace Fenvovo.ClientAce.BrowseControls
         /// </summary>
         private void RemoveDummy()
 		{
-            CustomTrace.GetInstance().TraceCodeEntry(CustomTrace.BrowseControls, TraceEventType.Verbose, 0x0, "TreeNodeBase::RemoveDummy");
+            CustomTrace.GetInstance().TraceCodeEntry(CustomTrace.BrowseControls, TraceEventType.Verbose, CustomTrace.NoEventId, "TreeNodeBase::RemoveDummy");
             if (m_TreeNode != null)
 				if (m_TreeNode.Nodes.Contains(m_Dummy))
 					m_TreeNode.Nodes.Remove(m_Dummy);
 
-            CustomTrace.GetInstance().TraceCodeExit(CustomTrace.BrowseControls, TraceEventType.Verbose, 0x0, "TreeNodeBase::RemoveDummy", new object[] { });
+            CustomTrace.GetInstance().TraceCodeExit(CustomTrace.BrowseControls, TraceEventType.Verbose, CustomTrace.NoEventId, "TreeNodeBase::RemoveDummy", new object[] { });
         }
 
 		/// <summary>
@@ -369,7 +369,7 @@ namespace Fenvovo.ClientAce.BrowseControls
 		/// </summary>
 		public void SetParentsUnrebrowsable()
 		{
-            CustomTrace.GetInstance().TraceCodeEntry(CustomTrace.BrowseControls, TraceEventType.Verbose, 0x0, "TreeNodeBase::SetParentsUnrebrowsable");
+            CustomTrace.GetInstance().TraceCodeEntry(CustomTrace.BrowseControls, TraceEventType.Verbose, CustomTrace.NoEventId, "TreeNodeBase::SetParentsUnrebrowsable");
             // Locks are taken child first and then up the parent chain, the same order in both
             // methods.
             lock (this)
@@ -398,12 +398,12 @@ namespace Fenvovo.ClientAce.BrowseControls
                 m_AsyncChildrenCount++;
             }
 
-            CustomTrace.GetInstance().TraceCodeExit(CustomTrace.BrowseControls, TraceEventType.Verbose, 0x0, "TreeNodeBase::SetParentsUnrebrowsable", new object[] { });
+            CustomTrace.GetInstance().TraceCodeExit(CustomTrace.BrowseControls, TraceEventType.Verbose, CustomTrace.NoEventId, "TreeNodeBase::SetParentsUnrebrowsable", new object[] { });
         }
 
 		public void ResetRebrowsable()
 		{
-            CustomTrace.GetInstance().TraceCodeEntry(CustomTrace.BrowseControls, TraceEventType.Verbose, 0x0, "TreeNodeBase::ResetRebrowsable");
+            CustomTrace.GetInstance().TraceCodeEntry(CustomTrace.BrowseControls, TraceEventType.Verbose, CustomTrace.NoEventId, "TreeNodeBase::ResetRebrowsable");
 
             lock (this)
             {
@@ -427,7 +427,7 @@ namespace Fenvovo.ClientAce.BrowseControls
                 }
             }
 
-            CustomTrace.GetInstance().TraceCodeExit(CustomTrace.BrowseControls, TraceEventType.Verbose, 0x0, "TreeNodeBase::ResetRebrowsable", new object[] { });
+            CustomTrace.GetInstance().TraceCodeExit(CustomTrace.BrowseControls, TraceEventType.Verbose, CustomTrace.NoEventId, "TreeNodeBase::ResetRebrowsable", new object[] { });
         }
 
         /// <summary>
@@ -435,7 +435,7 @@ namespace Fenvovo.ClientAce.BrowseControls
         /// </summary>
         public void SetChildrenVisible()
         {
-            CustomTrace.GetInstance().TraceCodeEntry(CustomTrace.BrowseControls, TraceEventType.Verbose, 0x0, "TreeNodeBase::SetChildrenVisible");
+            CustomTrace.GetInstance().TraceCodeEntry(CustomTrace.BrowseControls, TraceEventType.Verbose, CustomTrace.NoEventId, "TreeNodeBase::SetChildrenVisible");
             // The snapshot is taken because ClearChildren swaps in an empty list and AddChild
             // refills it, so each child ends up once in Children and once in the tree.
             // ClearChildren also sets ChildrenBrowsed to false.
@@ -444,7 +444,7 @@ namespace Fenvovo.ClientAce.BrowseControls
             foreach (TreeNodeBase child in children)
                 AddChild(child, true);
 
-            CustomTrace.GetInstance().TraceCodeExit(CustomTrace.BrowseControls, TraceEventType.Verbose, 0x0, "TreeNodeBase::SetChildrenVisible", new object[] { });
+            CustomTrace.GetInstance().TraceCodeExit(CustomTrace.BrowseControls, TraceEventType.Verbose, CustomTrace.NoEventId, "TreeNodeBase::SetChildrenVisible", new object[] { });
         }
 	}
 }

@@ -51,7 +51,7 @@ namespace Fenvovo.ClientAce.BrowseControls
 			CustomTrace.GetInstance().TraceCodeEntry(
 				CustomTrace.BrowseControls, 
 				System.Diagnostics.TraceEventType.Verbose, 
-				0, 
+				CustomTrace.NoEventId, 
 				"DAServerAPI::DAServerAPI", 
 				"Url: {0}", 
 				url);
@@ -59,7 +59,7 @@ namespace Fenvovo.ClientAce.BrowseControls
 			CustomTrace.GetInstance().TraceCodeExit(
 				CustomTrace.BrowseControls,
 				System.Diagnostics.TraceEventType.Verbose,
-				0,
+				CustomTrace.NoEventId,
 				"DAServerAPI: DAServerAPI");
 		}
 
@@ -69,7 +69,7 @@ namespace Fenvovo.ClientAce.BrowseControls
 			CustomTrace.GetInstance().TraceCodeEntry(
 				CustomTrace.BrowseControls, 
 				System.Diagnostics.TraceEventType.Verbose, 
-				0, 
+				CustomTrace.NoEventId, 
 				"DAServerAPI::DAServerAPI", 
 				"Url: {0}", 
 				url);
@@ -78,7 +78,7 @@ namespace Fenvovo.ClientAce.BrowseControls
 			CustomTrace.GetInstance().TraceCodeExit(
 				CustomTrace.BrowseControls,
 				System.Diagnostics.TraceEventType.Verbose,
-				0,
+				CustomTrace.NoEventId,
 				"DAServerAPI::DAServerAPI");
 		}
 
@@ -87,7 +87,7 @@ namespace Fenvovo.ClientAce.BrowseControls
 			CustomTrace.GetInstance().TraceCodeEntry(
 				CustomTrace.BrowseControls, 
 				System.Diagnostics.TraceEventType.Verbose, 
-				0, 
+				CustomTrace.NoEventId, 
 				"DAServerAPI::GetChildren", 
 				"Parent: {0}", 
 				parent.Name);
@@ -119,7 +119,7 @@ namespace Fenvovo.ClientAce.BrowseControls
                 CustomTrace.GetInstance().TraceCode(
                     CustomTrace.BrowseControls,
                     System.Diagnostics.TraceEventType.Error,
-                    0,
+                    CustomTrace.NoEventId,
                     "DAServerAPI::GetChildren",
                     "{0} ex.Message : {1} , ex.StackTrace : {2} , InnerException {3} InnerException.Message : {4} , InnerException.StackTrace : {5}",
                     exc.GetType().Name,
@@ -133,7 +133,7 @@ namespace Fenvovo.ClientAce.BrowseControls
 			CustomTrace.GetInstance().TraceCodeExit(
 				CustomTrace.BrowseControls,
 				System.Diagnostics.TraceEventType.Verbose,
-				0,
+				CustomTrace.NoEventId,
 				"DAServerAPI: GetChildren");
 		}
 
@@ -142,7 +142,7 @@ namespace Fenvovo.ClientAce.BrowseControls
 			CustomTrace.GetInstance().TraceCodeEntry(
 				CustomTrace.BrowseControls, 
 				System.Diagnostics.TraceEventType.Verbose, 
-				0, 
+				CustomTrace.NoEventId, 
 				"DAServerAPI::GetChildren", 
 				"Server: {0}", 
 				server.Name);
@@ -266,7 +266,7 @@ namespace Fenvovo.ClientAce.BrowseControls
 				CustomTrace.GetInstance().TraceCode(
                     CustomTrace.BrowseControls,
                     System.Diagnostics.TraceEventType.Error,
-                    0,
+                    CustomTrace.NoEventId,
                     "DAServerAPI::GetChildren",
                     "{0} ex.Message : {1} , ex.StackTrace : {2} , InnerException {3} InnerException.Message : {4} , InnerException.StackTrace : {5}",
                     exc.GetType().Name,
@@ -291,7 +291,7 @@ namespace Fenvovo.ClientAce.BrowseControls
 			CustomTrace.GetInstance().TraceCodeExit(
 				CustomTrace.BrowseControls,
 				System.Diagnostics.TraceEventType.Verbose,
-				0,
+				CustomTrace.NoEventId,
 				"DAServerAPI: GetChildren");
 		}
 
@@ -300,7 +300,7 @@ namespace Fenvovo.ClientAce.BrowseControls
 			CustomTrace.GetInstance().TraceCodeEntry(
 				CustomTrace.BrowseControls, 
 				System.Diagnostics.TraceEventType.Verbose, 
-				0, 
+				CustomTrace.NoEventId, 
 				"DAServerAPI: BrowseItems", 
 				"Parent: {0}, ItemPath: {1}, ItemName: {2}", 
 				parent == null? "" : parent.Name,
@@ -367,7 +367,7 @@ namespace Fenvovo.ClientAce.BrowseControls
 				CustomTrace.GetInstance().TraceCode(
                     CustomTrace.BrowseControls,
                     System.Diagnostics.TraceEventType.Error,
-                    0,
+                    CustomTrace.NoEventId,
                     "DAServerAPI::BrowseItems",
                     "{0} ex.Message : {1} , ex.StackTrace : {2} , InnerException {3} InnerException.Message : {4} , InnerException.StackTrace : {5}",
                     exc.GetType().Name,
@@ -393,7 +393,7 @@ namespace Fenvovo.ClientAce.BrowseControls
 						CustomTrace.GetInstance().TraceCode(
 							CustomTrace.BrowseControls,
 							System.Diagnostics.TraceEventType.Information,
-							0,
+							CustomTrace.NoEventId,
 							"DAServerAPI::BrowseItems",
 							"Element {0} is an item.", element.Name);
 
@@ -514,7 +514,7 @@ namespace Fenvovo.ClientAce.BrowseControls
 						CustomTrace.GetInstance().TraceCode(
 							CustomTrace.BrowseControls,
 							System.Diagnostics.TraceEventType.Information,
-							0,
+							CustomTrace.NoEventId,
 							"DAServerAPI::BrowseItems",
 							"Element {0} is a branch with children.", element.Name);
 						// An element that is both an item and a branch reuses the item node built
@@ -548,7 +548,7 @@ namespace Fenvovo.ClientAce.BrowseControls
 						CustomTrace.GetInstance().TraceCode(
 							CustomTrace.BrowseControls,
 							System.Diagnostics.TraceEventType.Information,
-							0,
+							CustomTrace.NoEventId,
 							"DAServerAPI::BrowseItems",
 							"Element {0} is an item.", element.Name);
 						child = new DAChild(
@@ -596,7 +596,7 @@ namespace Fenvovo.ClientAce.BrowseControls
 			CustomTrace.GetInstance().TraceCodeExit(
 				CustomTrace.BrowseControls,
 				System.Diagnostics.TraceEventType.Verbose,
-				0,
+				CustomTrace.NoEventId,
 				"DAServerAPI::BrowseItems");
 		}
 
@@ -605,7 +605,7 @@ namespace Fenvovo.ClientAce.BrowseControls
 			CustomTrace.GetInstance().TraceCodeEntry(
 				CustomTrace.BrowseControls, 
 				System.Diagnostics.TraceEventType.Verbose, 
-				0, 
+				CustomTrace.NoEventId, 
 				"DAServerAPI::GetAllProperties");
 			Hashtable properties = new Hashtable();
 
@@ -633,7 +633,7 @@ namespace Fenvovo.ClientAce.BrowseControls
 				CustomTrace.GetInstance().TraceCode(
                     CustomTrace.BrowseControls,
                     System.Diagnostics.TraceEventType.Error,
-                    0,
+                    CustomTrace.NoEventId,
                     "DAServerAPI::GetAllProperties",
                     "{0} ex.Message : {1} , ex.StackTrace : {2} , InnerException {3} InnerException.Message : {4} , InnerException.StackTrace : {5}",
                     exc.GetType().Name,
@@ -724,7 +724,7 @@ namespace Fenvovo.ClientAce.BrowseControls
 			CustomTrace.GetInstance().TraceCodeExit(
 				CustomTrace.BrowseControls,
 				System.Diagnostics.TraceEventType.Verbose,
-				0,
+				CustomTrace.NoEventId,
 				"DAServerAPI::GetAllProperties");
 		}
 
@@ -733,7 +733,7 @@ namespace Fenvovo.ClientAce.BrowseControls
 			CustomTrace.GetInstance().TraceCodeEntry(
 				CustomTrace.BrowseControls, 
 				System.Diagnostics.TraceEventType.Verbose, 
-				0, 
+				CustomTrace.NoEventId, 
 				"DAServerAPI::ShowPropertiesInTree", 
 				"Parent: {0}", 
 				parent.Name);
@@ -758,7 +758,7 @@ namespace Fenvovo.ClientAce.BrowseControls
 			CustomTrace.GetInstance().TraceCodeExit(
 				CustomTrace.BrowseControls,
 				System.Diagnostics.TraceEventType.Verbose,
-				0,
+				CustomTrace.NoEventId,
 				"DAServerAPI::ShowPropertiesInTree");
 		}
 
@@ -767,7 +767,7 @@ namespace Fenvovo.ClientAce.BrowseControls
 			CustomTrace.GetInstance().TraceCodeEntry(
 				CustomTrace.BrowseControls, 
 				System.Diagnostics.TraceEventType.Verbose, 
-				0, 
+				CustomTrace.NoEventId, 
 				"DAServerAPI::BrowseStatus", 
 				"Parent: {0}", 
 				parent.Name);
@@ -818,7 +818,7 @@ namespace Fenvovo.ClientAce.BrowseControls
 				CustomTrace.GetInstance().TraceCode(
                     CustomTrace.BrowseControls,
                     System.Diagnostics.TraceEventType.Error,
-                    0,
+                    CustomTrace.NoEventId,
                     "DAServerAPI::BrowseStatus",
                     "{0} ex.Message : {1} , ex.StackTrace : {2} , InnerException {3} InnerException.Message : {4} , InnerException.StackTrace : {5}",
                     exc.GetType().Name,
@@ -838,7 +838,7 @@ namespace Fenvovo.ClientAce.BrowseControls
 			CustomTrace.GetInstance().TraceCodeExit(
 				CustomTrace.BrowseControls,
 				System.Diagnostics.TraceEventType.Verbose,
-				0,
+				CustomTrace.NoEventId,
 				"DAServerAPI::BrowseStatus");
 		}
 
@@ -847,14 +847,14 @@ namespace Fenvovo.ClientAce.BrowseControls
 			CustomTrace.GetInstance().TraceCodeEntry(
 				CustomTrace.BrowseControls, 
 				System.Diagnostics.TraceEventType.Verbose, 
-				0, 
+				CustomTrace.NoEventId, 
 				"DAServerAPI::BrowseCapabilities", 
 				"Parent: {0}", 
 				parent.Name);
 			CustomTrace.GetInstance().TraceCodeExit(
 				CustomTrace.BrowseControls,
 				System.Diagnostics.TraceEventType.Verbose,
-				0,
+				CustomTrace.NoEventId,
 				"DAServerAPI::BrowseCapabilities");
 		}
 		
@@ -863,7 +863,7 @@ namespace Fenvovo.ClientAce.BrowseControls
 			CustomTrace.GetInstance().TraceCodeEntry(
 				CustomTrace.BrowseControls, 
 				System.Diagnostics.TraceEventType.Verbose, 
-				0, 
+				CustomTrace.NoEventId, 
 				"DAServerAPI::HandleBrowseException", 
 				"Parent: {0}, Exception: {1}", 
 				parent == null ? "" : parent.Name,
@@ -878,7 +878,7 @@ namespace Fenvovo.ClientAce.BrowseControls
 			CustomTrace.GetInstance().TraceCodeExit(
 				CustomTrace.BrowseControls,
 				System.Diagnostics.TraceEventType.Verbose,
-				0,
+				CustomTrace.NoEventId,
 				"DAServerAPI::HandleBrowseException");
 		}
 
@@ -887,7 +887,7 @@ namespace Fenvovo.ClientAce.BrowseControls
 			CustomTrace.GetInstance().TraceCodeEntry(
 				CustomTrace.BrowseControls, 
 				System.Diagnostics.TraceEventType.Verbose, 
-				0, 
+				CustomTrace.NoEventId, 
 				"DAServerAPI::HandleException", 
 				"Parent: {0}, Exception: {1}", 
 				parent == null ? "" : parent.Name, 
@@ -920,7 +920,7 @@ namespace Fenvovo.ClientAce.BrowseControls
 			CustomTrace.GetInstance().TraceCodeExit(
 				CustomTrace.BrowseControls,
 				System.Diagnostics.TraceEventType.Verbose,
-				0,
+				CustomTrace.NoEventId,
 				"DAServerAPI::HandleException");
 		}
 		
@@ -929,7 +929,7 @@ namespace Fenvovo.ClientAce.BrowseControls
 			CustomTrace.GetInstance().TraceCodeEntry(
 				CustomTrace.BrowseControls, 
 				System.Diagnostics.TraceEventType.Verbose, 
-				0, 
+				CustomTrace.NoEventId, 
 				"DAServerAPI::HandleError", 
 				"Parent: {0}, Error: {1}", 
 				parent == null ? "" : parent.Name, 
@@ -950,7 +950,7 @@ namespace Fenvovo.ClientAce.BrowseControls
 			CustomTrace.GetInstance().TraceCodeExit(
 				CustomTrace.BrowseControls,
 				System.Diagnostics.TraceEventType.Verbose,
-				0,
+				CustomTrace.NoEventId,
 				"DAServerAPI::HandleError");
 		}
 	}

@@ -20,14 +20,14 @@ namespace Fenvovo.ClientAce.BrowseControls
 		{
 			// The document argument must not be null, because its Name is read before anything
 			// else.
-			CustomTrace.GetInstance().TraceCodeEntry(CustomTrace.BrowseControls, TraceEventType.Verbose, 0, "WebservicesAPI::WebservicesAPI", "xmlDocument: {0}, fileName: {1}, saveChanges: {2}",
+			CustomTrace.GetInstance().TraceCodeEntry(CustomTrace.BrowseControls, TraceEventType.Verbose, CustomTrace.NoEventId, "WebservicesAPI::WebservicesAPI", "xmlDocument: {0}, fileName: {1}, saveChanges: {2}",
 				document.Name,
                 fileName,
 				saveChanges.ToString());
 			m_Document = document;
             m_FileName = fileName;
             m_SaveChanges = saveChanges;
-			CustomTrace.GetInstance().TraceCodeExit(CustomTrace.BrowseControls, TraceEventType.Verbose, 0, "WebservicesAPI::WebservicesAPI");
+			CustomTrace.GetInstance().TraceCodeExit(CustomTrace.BrowseControls, TraceEventType.Verbose, CustomTrace.NoEventId, "WebservicesAPI::WebservicesAPI");
 		}
 		#endregion
 
@@ -35,7 +35,7 @@ namespace Fenvovo.ClientAce.BrowseControls
 
 		public void GetChildren(TreeNodeBase parent)
 		{
-            CustomTrace.GetInstance().TraceCodeEntry(CustomTrace.BrowseControls, TraceEventType.Verbose, 0, "WebservicesAPI::GetChildren", "Parent: {0}", parent.Name);
+            CustomTrace.GetInstance().TraceCodeEntry(CustomTrace.BrowseControls, TraceEventType.Verbose, CustomTrace.NoEventId, "WebservicesAPI::GetChildren", "Parent: {0}", parent.Name);
 			// Existing children are cleared first so that repeated browsing does not duplicate
 			// server nodes.
 			parent.ClearChildren(false);
@@ -72,19 +72,19 @@ namespace Fenvovo.ClientAce.BrowseControls
 			parent.TreeNode.Nodes.Add(treeNode);
 
 			parent.ChildrenBrowsed = true;
-			CustomTrace.GetInstance().TraceCodeExit(CustomTrace.BrowseControls, TraceEventType.Verbose, 0, "WebservicesAPI::GetChildren");
+			CustomTrace.GetInstance().TraceCodeExit(CustomTrace.BrowseControls, TraceEventType.Verbose, CustomTrace.NoEventId, "WebservicesAPI::GetChildren");
 		}
 
 		public void SetParent(TreeNodeBase parent)
 		{
-			CustomTrace.GetInstance().TraceCodeEntry(CustomTrace.BrowseControls, TraceEventType.Verbose, 0, "WebservicesAPI::SetParent", "Parent: {0}", parent.Name);
+			CustomTrace.GetInstance().TraceCodeEntry(CustomTrace.BrowseControls, TraceEventType.Verbose, CustomTrace.NoEventId, "WebservicesAPI::SetParent", "Parent: {0}", parent.Name);
 			m_Parent = parent;
-			CustomTrace.GetInstance().TraceCodeExit(CustomTrace.BrowseControls, TraceEventType.Verbose, 0, "WebservicesAPI::SetParent");
+			CustomTrace.GetInstance().TraceCodeExit(CustomTrace.BrowseControls, TraceEventType.Verbose, CustomTrace.NoEventId, "WebservicesAPI::SetParent");
 		}
 
 		public bool AddWebservice(string url)
 		{
-			CustomTrace.GetInstance().TraceCodeEntry(CustomTrace.BrowseControls, TraceEventType.Verbose, 0, "WebservicesAPI::AddWebservice", "url: {0}", url);
+			CustomTrace.GetInstance().TraceCodeEntry(CustomTrace.BrowseControls, TraceEventType.Verbose, CustomTrace.NoEventId, "WebservicesAPI::AddWebservice", "url: {0}", url);
 
 			// find or create webservices element..
             System.Xml.XmlNode webservicesElement = m_Document.SelectSingleNode(WebservicesNodeAbsolut);
@@ -139,13 +139,13 @@ namespace Fenvovo.ClientAce.BrowseControls
                 if (m_SaveChanges)
                     m_Document.Save(m_FileName);
 			}
-			CustomTrace.GetInstance().TraceCodeExit(CustomTrace.BrowseControls, TraceEventType.Verbose, 0, "WebservicesAPI::AddWebservice");
+			CustomTrace.GetInstance().TraceCodeExit(CustomTrace.BrowseControls, TraceEventType.Verbose, CustomTrace.NoEventId, "WebservicesAPI::AddWebservice");
 			return newWebservice;
 		}
 
 		public void RemoveWebservice(string url)
 		{
-			CustomTrace.GetInstance().TraceCodeEntry(CustomTrace.BrowseControls, TraceEventType.Verbose, 0, "WebservicesAPI::RemoveWebservice", "url: {0}", url);
+			CustomTrace.GetInstance().TraceCodeEntry(CustomTrace.BrowseControls, TraceEventType.Verbose, CustomTrace.NoEventId, "WebservicesAPI::RemoveWebservice", "url: {0}", url);
 			// find webservices element.
 			System.Xml.XmlNode webservicesElement = m_Document.SelectSingleNode(WebservicesNodeAbsolut);
 
@@ -181,7 +181,7 @@ namespace Fenvovo.ClientAce.BrowseControls
 					m_Document.Save(m_FileName);
 				}
 			}
-			CustomTrace.GetInstance().TraceCodeExit(CustomTrace.BrowseControls, TraceEventType.Verbose, 0, "WebservicesAPI::RemoveWebservice");
+			CustomTrace.GetInstance().TraceCodeExit(CustomTrace.BrowseControls, TraceEventType.Verbose, CustomTrace.NoEventId, "WebservicesAPI::RemoveWebservice");
 		}
 		#endregion
 		#region Private Methods

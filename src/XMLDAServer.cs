@@ -37,14 +37,14 @@ namespace Fenvovo.ClientAce.BrowseControls
 
         public XMLDAServer(TreeNodeBase parent, OpcUrl url, int imageIndex, bool browseChildren, bool browseStatus, bool browseCapabilities, bool isRebrowsable, bool isEditable, DAServerAPI api) : base(parent, url, imageIndex, browseChildren, browseStatus, browseCapabilities, isRebrowsable, api)
         {
-            CustomTrace.GetInstance().TraceCodeEntry(CustomTrace.BrowseControls, TraceEventType.Verbose, 0x0, "XMLDAServer::XMLDAServer", "treeNodeBase: {0}, url: {1}, imageIndex: {2}, browseChildren: {3}, browseStatus: {4}, browseCapabilities: {5}, isRebrowsable: {6}, isEditable: {7}", parent == null ? "" : parent.Name, url.Url, imageIndex.ToString(), browseChildren.ToString(), browseStatus.ToString(), browseCapabilities.ToString(), isRebrowsable.ToString(), isEditable.ToString());
+            CustomTrace.GetInstance().TraceCodeEntry(CustomTrace.BrowseControls, TraceEventType.Verbose, CustomTrace.NoEventId, "XMLDAServer::XMLDAServer", "treeNodeBase: {0}, url: {1}, imageIndex: {2}, browseChildren: {3}, browseStatus: {4}, browseCapabilities: {5}, isRebrowsable: {6}, isEditable: {7}", parent == null ? "" : parent.Name, url.Url, imageIndex.ToString(), browseChildren.ToString(), browseStatus.ToString(), browseCapabilities.ToString(), isRebrowsable.ToString(), isEditable.ToString());
 
             if (isEditable)
             {
                 MenuItems.Add(new MenuItem("Edit Server", new EventHandler(this.menuItemHandlerEditServer)));
             }
 
-            CustomTrace.GetInstance().TraceCodeExit(CustomTrace.BrowseControls, TraceEventType.Verbose, 0x0, "XMLDAServer::XMLDAServer",new object[] { });        
+            CustomTrace.GetInstance().TraceCodeExit(CustomTrace.BrowseControls, TraceEventType.Verbose, CustomTrace.NoEventId, "XMLDAServer::XMLDAServer",new object[] { });        
         }
 
         public void menuItemHandlerGetStatus(object sender, EventArgs args)
