@@ -823,7 +823,7 @@ namespace Fenvovo.ClientAce.BrowseControls
         {
             if (m_ServerBrowserNode == null)
             {
-                m_ServerBrowserNode = new TreeNode(m_InternalServerBrowserTextAdd, 15, 15);
+                m_ServerBrowserNode = new TreeNode(m_InternalServerBrowserTextAdd, Resources.ICON_NEW_SERVER, Resources.ICON_NEW_SERVER);
                 m_ServerBrowserNode.ForeColor = Color.Blue;
                 m_ServerBrowserNode.Tag = InternalServerBrowser;
             }
@@ -964,7 +964,7 @@ namespace Fenvovo.ClientAce.BrowseControls
                     node.ImageIndex = GetIconIndex(opcUrl.Type, ServerIcon.ERROR);
                     node.ClearChildren(false);
                     node.HasChildren = false;
-                    node.AddChild(new GenericNode(node, exception.Message.Replace("\r\n", " "), 4, false, false, null), true);
+                    node.AddChild(new GenericNode(node, exception.Message.Replace("\r\n", " "), Resources.ICON_NODE, false, false, null), true);
                 }
             }
         }
@@ -1584,7 +1584,7 @@ namespace Fenvovo.ClientAce.BrowseControls
                     (exception.InnerException == null ? "" : exception.InnerException.Message),
                     (exception.InnerException == null ? "" : exception.InnerException.StackTrace));
                 ((TreeNodeBase)e.Node.Tag).ClearChildren(false);
-                ((TreeNodeBase)e.Node.Tag).TreeNode.Nodes.Add(new TreeNode(exception.Message.Replace("\r\n", " "), 4, 4));
+                ((TreeNodeBase)e.Node.Tag).TreeNode.Nodes.Add(new TreeNode(exception.Message.Replace("\r\n", " "), Resources.ICON_NODE, Resources.ICON_NODE));
             }
             finally
             {
@@ -1821,11 +1821,11 @@ namespace Fenvovo.ClientAce.BrowseControls
             item.Tag = child;
             if (isHint)
             {
-                item.ImageIndex = 9;
+                item.ImageIndex = Resources.ICON_HINT;
             }
             else
             {
-                item.ImageIndex = 13;
+                item.ImageIndex = Resources.ICON_ITEM;
                 if (child.Item.AccessRights == AccessRights.READWRITE)
                 {
                     item.SubItems.Add(m_ReadWrite);
@@ -1893,7 +1893,7 @@ namespace Fenvovo.ClientAce.BrowseControls
             foreach (string key in keys)
             {
                 ListViewItem item = propertyList.Items.Add(key);
-                item.ImageIndex = 14;
+                item.ImageIndex = Resources.ICON_PROPERTY;
                 if (properties[key] != null)
                 {
                     object val = properties[key];
@@ -2107,54 +2107,54 @@ namespace Fenvovo.ClientAce.BrowseControls
         }
 
         /// <summary>
-        /// Falls back to 16, the connected DA icon. XML-DA uses the same index for connected and
+        /// Falls back to the connected DA icon. XML-DA uses the same index for connected and
         /// disconnected.
         /// </summary>
         private static int GetIconIndex(OpcType type, ServerIcon serverIcon)
         {
-            int iconIndex = 16;
+            int iconIndex = Resources.ICON_DASERVER;
             switch (serverIcon)
             {
                 case ServerIcon.CONNECTED:
                     if (type == OpcType.XMLDA)
                     {
-                        iconIndex = 25;
+                        iconIndex = Resources.ICON_XMLSERVER;
                     }
                     else if (type == OpcType.UA)
                     {
-                        iconIndex = 32;
+                        iconIndex = Resources.ICON_UASERVER;
                     }
                     else
                     {
-                        iconIndex = 16;
+                        iconIndex = Resources.ICON_DASERVER;
                     }
                     break;
                 case ServerIcon.DISCONNECTED:
                     if (type == OpcType.XMLDA)
                     {
-                        iconIndex =  25;
+                        iconIndex =  Resources.ICON_XMLSERVER;
                     }
                     else if (type == OpcType.UA)
                     {
-                        iconIndex = 34;
+                        iconIndex = Resources.ICON_UASERVERDISCONNECTED;
                     }
                     else
                     {
-                        iconIndex = 18;
+                        iconIndex = Resources.ICON_DASERVERDISCONNECTED;
                     }
                     break;
                 case ServerIcon.ERROR:
                     if (type == OpcType.XMLDA)
                     {
-                        iconIndex = 26;
+                        iconIndex = Resources.ICON_XMLSERVERERROR;
                     }
                     else if (type == OpcType.UA)
                     {
-                        iconIndex = 33;
+                        iconIndex = Resources.ICON_UASERVERERROR;
                     }
                     else
                     {
-                        iconIndex = 17;
+                        iconIndex = Resources.ICON_DASERVERERROR;
                     }
                     break;
                 default:

@@ -410,7 +410,7 @@ namespace Fenvovo.ClientAce.BrowseControls
             }
 
             HostNode localMachine;
-            localMachine = new HostNode(null, m_Localhost, 4, true, true, APIManager.HostNodeAPI, m_ServerCategories);
+            localMachine = new HostNode(null, m_Localhost, Resources.ICON_NODE, true, true, APIManager.HostNodeAPI, m_ServerCategories);
             // Subscribed so a later change to OPCSpecifications reaches this node's browsing.
             this.SpecChanged += new SpecificationChanged(localMachine.ServerBrowserSpecChanged);
             localMachine.TreeNode.Tag = localMachine;
@@ -430,7 +430,7 @@ namespace Fenvovo.ClientAce.BrowseControls
                 // APIManager.NetAPI.
                 APIManager.InitializeNetAPI(m_ServerCategories);
                 GenericNode remoteMachine;
-                remoteMachine = new GenericNode(null, m_RemoteMachine, 0, true, true, APIManager.NetAPI);
+                remoteMachine = new GenericNode(null, m_RemoteMachine, Resources.ICON_NETWORKROOT, true, true, APIManager.NetAPI);
                 treeView.Nodes.Add(remoteMachine.TreeNode);
             }
 
@@ -441,7 +441,7 @@ namespace Fenvovo.ClientAce.BrowseControls
                                                               m_SaveIsPossible, m_CustomRemoteMachineCount);
 
             GenericNode customRemoteMachine;
-            customRemoteMachine = new GenericNode(null, m_CustomRemoteMachines, 31, true, false, m_RecentlyUsedNodesAPI);
+            customRemoteMachine = new GenericNode(null, m_CustomRemoteMachines, Resources.ICON_CUSTOMMACHINE, true, false, m_RecentlyUsedNodesAPI);
             // Each list API is given its own tree node so the API and the node stay paired.
             m_RecentlyUsedNodesAPI.SetParent(customRemoteMachine);
             if (m_ShowCustomRemoteMachine)
@@ -456,7 +456,7 @@ namespace Fenvovo.ClientAce.BrowseControls
             // XML-DA URLs to this list.
             m_WebservicesAPI = new WebservicesAPI(m_PersistentDoc, m_PersistentFile, m_SaveIsPossible);
 
-            GenericNode webservices = new GenericNode(null, "Webservices", 8, true, false, m_WebservicesAPI);
+            GenericNode webservices = new GenericNode(null, "Webservices", Resources.ICON_RECENTLY, true, false, m_WebservicesAPI);
             m_WebservicesAPI.SetParent(webservices);
             if (!m_ShowWebservices)
             {
@@ -464,7 +464,7 @@ namespace Fenvovo.ClientAce.BrowseControls
             }
             // The placeholder child carries a string tag; F2 and AfterSelect treat string tags as
             // editable entries.
-            TreeNode addServer = new TreeNode("<Select to add webservice (press F2 to edit)>", 27, 15);
+            TreeNode addServer = new TreeNode("<Select to add webservice (press F2 to edit)>", Resources.ICON_NEW_XMLSERVER, Resources.ICON_NEW_SERVER);
             addServer.Tag = WebservicesAPI.AddWebserviceText;
             webservices.TreeNode.Tag = webservices;
             webservices.TreeNode.Nodes.Add(addServer);
@@ -489,7 +489,7 @@ namespace Fenvovo.ClientAce.BrowseControls
             }
 
             GenericNode recentlyUsedServersMachine;
-            recentlyUsedServersMachine = new GenericNode(null, "Recently Used Servers", 8, true, false, m_RecentlyUsedServersAPI);
+            recentlyUsedServersMachine = new GenericNode(null, "Recently Used Servers", Resources.ICON_RECENTLY, true, false, m_RecentlyUsedServersAPI);
             m_RecentlyUsedServersAPI.SetParent(recentlyUsedServersMachine);
             recentlyUsedServersMachine.TreeNode.Tag = recentlyUsedServersMachine;
             treeView.Nodes.Add(recentlyUsedServersMachine.TreeNode);

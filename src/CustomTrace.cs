@@ -84,7 +84,7 @@ namespace Fenvovo.ClientAce.BrowseControls
                 // The configuration file sits beside this library and shares its name, with the
                 // extension swapped. For example, a library at C:\App\Lib.dll is configured by
                 // C:\App\Lib.config, not by the host application's config file.
-                string configFilename = System.IO.Path.ChangeExtension(ownAssemblyName, "config");
+                string configFilename = System.IO.Path.ChangeExtension(ownAssemblyName, csConfigExtension);
 
                 // A missing or malformed file throws here, and the catch then disables all
                 // tracing.

@@ -171,19 +171,17 @@ namespace Fenvovo.ClientAce.BrowseControls
 					{
 						case OpcType.DA:
 							DAServerAPI webServer = new DAServerAPI(opcUrl.Url);
-							// The third argument differs per server type: 16 for DA, 22 for DX, 32
-							// for UA.
-							striped = new COMServerEx(parent,opcUrl, 16,m_BrowseChildren,m_BrowseStatus,m_BrowseCapabilities,false,webServer);
+							striped = new COMServerEx(parent,opcUrl, Resources.ICON_DASERVER,m_BrowseChildren,m_BrowseStatus,m_BrowseCapabilities,false,webServer);
 							break;
 
 						case OpcType.DX:
 							DAServerAPI webServer2 = new DAServerAPI(opcUrl.Url);
-                            striped = new COMServerEx(parent, opcUrl, 22, m_BrowseChildren, m_BrowseStatus, m_BrowseCapabilities, false, webServer2);
+                            striped = new COMServerEx(parent, opcUrl, Resources.ICON_DXSERVER, m_BrowseChildren, m_BrowseStatus, m_BrowseCapabilities, false, webServer2);
 							break;
 
 						case OpcType.UA:
 							DAServerAPI webServer3 = new DAServerAPI(opcUrl.Url);
-							striped = new UAServerEx(parent, opcUrl, 32, m_BrowseChildren, m_BrowseStatus, m_BrowseCapabilities, false, false, webServer3);
+							striped = new UAServerEx(parent, opcUrl, Resources.ICON_UASERVER, m_BrowseChildren, m_BrowseStatus, m_BrowseCapabilities, false, false, webServer3);
 							break;
 
 					}
@@ -326,17 +324,17 @@ namespace Fenvovo.ClientAce.BrowseControls
 			{
 				case OpcType.DA:
 					DAServerAPI webServer = new DAServerAPI(opcUrl.Url);
-					striped = new COMServerEx(this.m_Parent,opcUrl, 16,m_BrowseChildren,m_BrowseStatus,m_BrowseCapabilities,false,webServer);
+					striped = new COMServerEx(this.m_Parent,opcUrl, Resources.ICON_DASERVER,m_BrowseChildren,m_BrowseStatus,m_BrowseCapabilities,false,webServer);
 					break;
 
 				case OpcType.DX:
 					DAServerAPI webServer2 = new DAServerAPI(opcUrl.Url);
-					striped = new COMServerEx(this.m_Parent,opcUrl, 22,
+					striped = new COMServerEx(this.m_Parent,opcUrl, Resources.ICON_DXSERVER,
                         m_BrowseChildren,m_BrowseStatus,m_BrowseCapabilities,false,webServer2);
 					break;
                 case OpcType.UA:
                     DAServerAPI webServer3 = new DAServerAPI(opcUrl.Url);
-                        striped = new UAServerEx(this.m_Parent, opcUrl, 32, m_BrowseChildren, m_BrowseStatus, m_BrowseCapabilities, false, false, webServer3);
+                        striped = new UAServerEx(this.m_Parent, opcUrl, Resources.ICON_UASERVER, m_BrowseChildren, m_BrowseStatus, m_BrowseCapabilities, false, false, webServer3);
                     break;
 			}
 					

@@ -213,19 +213,19 @@ namespace Fenvovo.ClientAce.BrowseControls
                         // here.
                         if (net.dwDisplayType == ResourceDisplayType.RESOURCEDISPLAYTYPE_NETWORK)     // Network Node
                         {
-                            GenericNode networkNode = new GenericNode(parent, sName, 2, true, true, APIManager.NetAPI);
+                            GenericNode networkNode = new GenericNode(parent, sName, Resources.ICON_NET, true, true, APIManager.NetAPI);
                             networkNode.Tag = net;
                             parent.AddChild(networkNode, false);
                         }
                         else if (net.dwDisplayType == ResourceDisplayType.RESOURCEDISPLAYTYPE_DOMAIN)  // Workgroup Node
                         {
-                            GenericNode workgroupNode = new GenericNode(parent, sName, 3, true, true, APIManager.NetAPI);
+                            GenericNode workgroupNode = new GenericNode(parent, sName, Resources.ICON_DOMAIN, true, true, APIManager.NetAPI);
                             workgroupNode.Tag = net;
                             parent.AddChild(workgroupNode, false);
                         }
                         else if (net.dwDisplayType == ResourceDisplayType.RESOURCEDISPLAYTYPE_SERVER) // Server Node
                         {
-                            HostNode hostNode = new HostNode(parent, sName, 4, true, true, APIManager.HostNodeAPI, categories);
+                            HostNode hostNode = new HostNode(parent, sName, Resources.ICON_NODE, true, true, APIManager.HostNodeAPI, categories);
                             parent.AddChild(hostNode, false);
                         }
                         // Runs for every entry, including display types that are skipped.

@@ -51,7 +51,7 @@ namespace Fenvovo.ClientAce.BrowseControls
                     XMLDAServer xmlNode = new XMLDAServer(
                         parent,
                         new OpcUrl(url),
-                        25,
+                        Resources.ICON_XMLSERVER,
                         false,
                         true,
                         false,
@@ -67,7 +67,7 @@ namespace Fenvovo.ClientAce.BrowseControls
             }
 
 			// add element to add new webservices.
-			TreeNode treeNode = new TreeNode(AddWebserviceText, 27, 27);
+			TreeNode treeNode = new TreeNode(AddWebserviceText, Resources.ICON_NEW_XMLSERVER, Resources.ICON_NEW_XMLSERVER);
 			treeNode.Tag = AddWebserviceText;
 			parent.TreeNode.Nodes.Add(treeNode);
 
@@ -123,7 +123,7 @@ namespace Fenvovo.ClientAce.BrowseControls
                 XMLDAServer xmlNode = new XMLDAServer(
                     m_Parent,
                     new OpcUrl(url),
-                    25,
+                    Resources.ICON_XMLSERVER,
                     false,
                     true,
                     false,
@@ -227,7 +227,7 @@ namespace Fenvovo.ClientAce.BrowseControls
 					{
 						m_Parent.Children.RemoveRange(0, m_Parent.Children.Count);
 						m_Parent.TreeNode.Nodes.Clear();
-						TreeNode treeNode = new TreeNode(AddWebserviceText, 27, 27);
+						TreeNode treeNode = new TreeNode(AddWebserviceText, Resources.ICON_NEW_XMLSERVER, Resources.ICON_NEW_XMLSERVER);
 						treeNode.Tag = AddWebserviceText;
 						m_Parent.TreeNode.Nodes.Add(treeNode);
 					}
