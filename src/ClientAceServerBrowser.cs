@@ -464,7 +464,7 @@ namespace Fenvovo.ClientAce.BrowseControls
             }
             // The placeholder child carries a string tag; F2 and AfterSelect treat string tags as
             // editable entries.
-            TreeNode addServer = new TreeNode("<Select to add webservice (press F2 to edit)>", Resources.ICON_NEW_XMLSERVER, Resources.ICON_NEW_SERVER);
+            TreeNode addServer = new TreeNode(WebservicesAPI.AddWebserviceText, Resources.ICON_NEW_XMLSERVER, Resources.ICON_NEW_SERVER);
             addServer.Tag = WebservicesAPI.AddWebserviceText;
             webservices.TreeNode.Tag = webservices;
             webservices.TreeNode.Nodes.Add(addServer);
@@ -641,12 +641,12 @@ namespace Fenvovo.ClientAce.BrowseControls
             }
             else if (e.Node.Tag.GetType() == typeof(string))
             {
-                if ((string)e.Node.Tag == "<Select to add webservice (press F2 to edit)>")
+                if ((string)e.Node.Tag == WebservicesAPI.AddWebserviceText)
                 {
                     m_WebservicesAPI.AddWebservice(e.Label);
                     e.CancelEdit = true;
                 }
-                if ((string)e.Node.Tag == "<Select to add a node (press F2 to edit)>")
+                if ((string)e.Node.Tag == RecentlyUsedNodesAPI.AddNodeText)
                 {
                     // Names typed into the add-node placeholder are stored lowercased.
                     m_RecentlyUsedNodesAPI.AddNode(e.Label.ToLower());
