@@ -455,15 +455,6 @@ namespace Fenvovo.ClientAce.BrowseControls
                 WriteTrace(ts, type, id, functionExit, function, msg, null);
             }
         }
-        public void TraceCodeExit(TraceSource ts, TraceEventType type, int id, string function, object[] args)
-        {
-            if (ts != null)
-            {
-                if (function == null) function = String.Empty;
-                else if (function.Length > maxFunctionNameLength) function = function.Substring(0, maxFunctionNameLength);
-                WriteTrace(ts, type, id, functionExit, function, null, null);
-            }
-        }
         public void TraceCodeExit(TraceSource ts, TraceEventType type, int id, string function, string format, params object[] args)
         {
             if (ts != null)

@@ -184,7 +184,7 @@ namespace Fenvovo.ClientAce.BrowseControls
             }
             MenuItems.Add(new MenuItem("Remove Server", new EventHandler(this.menuItemHandlerRemoveServer)));
 
-            CustomTrace.GetInstance().TraceCodeExit(CustomTrace.BrowseControls, TraceEventType.Verbose, CustomTrace.NoEventId, "Server::Server",new object[] { });
+            CustomTrace.GetInstance().TraceCodeExit(CustomTrace.BrowseControls, TraceEventType.Verbose, CustomTrace.NoEventId, "Server::Server");
         }
 
         /// <summary>

@@ -39,7 +39,7 @@ namespace Fenvovo.ClientAce.BrowseControls
             : base(parent, opcUrl, imageIndex, browseChildren, browseStatus, browseCapabilities, isRebrowsable, api)
         {
             CustomTrace.GetInstance().TraceCodeEntry(CustomTrace.BrowseControls, TraceEventType.Verbose, CustomTrace.NoEventId, "COMServer::COMServer", "treeNodeBase: {0}, url: {1}, imageIndex: {2}, browseChildren: {3}, browseStatus: {4}, browseCapabilities: {5}, isRebrowsable: {6}", parent == null ? "" : parent.Name, opcUrl.Url, imageIndex.ToString(), browseChildren.ToString(), browseStatus.ToString(), browseCapabilities.ToString(), isRebrowsable.ToString());
-            CustomTrace.GetInstance().TraceCodeExit(CustomTrace.BrowseControls, TraceEventType.Verbose, CustomTrace.NoEventId, "COMServer::COMServer", new object[] { });
+            CustomTrace.GetInstance().TraceCodeExit(CustomTrace.BrowseControls, TraceEventType.Verbose, CustomTrace.NoEventId, "COMServer::COMServer");
         }
 	}
 
@@ -49,7 +49,7 @@ namespace Fenvovo.ClientAce.BrowseControls
             : base(parent, opcUrl, imageIndex, browseChildren, browseStatus, browseCapabilities, isRebrowsable, api)
         {
             CustomTrace.GetInstance().TraceCodeEntry(CustomTrace.BrowseControls, TraceEventType.Verbose, CustomTrace.NoEventId, "COMServerEx::COMServerEx", "treeNodeBase: {0}, url: {1}, imageIndex: {2}, browseChildren: {3}, browseStatus: {4}, browseCapabilities: {5}, isRebrowsable: {6}", parent == null ? "" : parent.Name, opcUrl.Url, imageIndex.ToString(), browseChildren.ToString(), browseStatus.ToString(), browseCapabilities.ToString(), isRebrowsable.ToString());
-            CustomTrace.GetInstance().TraceCodeExit(CustomTrace.BrowseControls, TraceEventType.Verbose, CustomTrace.NoEventId, "COMServerEx::COMServerEx", new object[] { });
+            CustomTrace.GetInstance().TraceCodeExit(CustomTrace.BrowseControls, TraceEventType.Verbose, CustomTrace.NoEventId, "COMServerEx::COMServerEx");
         
         }
 	}
@@ -249,7 +249,7 @@ namespace Fenvovo.ClientAce.BrowseControls
                     System.Runtime.InteropServices.Marshal.FreeHGlobal(lpBuff);
                 }
             }
-            CustomTrace.GetInstance().TraceCodeExit(CustomTrace.BrowseControls, TraceEventType.Verbose, CustomTrace.NoEventId, "WNetOpenEnum::WNetOpenEnum",new object[] {});
+            CustomTrace.GetInstance().TraceCodeExit(CustomTrace.BrowseControls, TraceEventType.Verbose, CustomTrace.NoEventId, "WNetOpenEnum::WNetOpenEnum");
         }
     }
 }

@@ -249,7 +249,7 @@ namespace Fenvovo.ClientAce.BrowseControls
                 m_MenuItems.Add(m_MenuItemRebrowse);
             }
 
-            CustomTrace.GetInstance().TraceCodeExit(CustomTrace.BrowseControls, TraceEventType.Verbose, CustomTrace.NoEventId, "TreeNodeBase::TreeNodeBase", new object[] { });
+            CustomTrace.GetInstance().TraceCodeExit(CustomTrace.BrowseControls, TraceEventType.Verbose, CustomTrace.NoEventId, "TreeNodeBase::TreeNodeBase");
         }
 
         public virtual void menuItemHandlerRebrowse(object sender, EventArgs args)
@@ -287,7 +287,7 @@ namespace Fenvovo.ClientAce.BrowseControls
 				}
 			}
 
-            CustomTrace.GetInstance().TraceCodeExit(CustomTrace.BrowseControls, TraceEventType.Verbose, CustomTrace.NoEventId, "TreeNodeBase::BrowseChildren", new object[] { });
+            CustomTrace.GetInstance().TraceCodeExit(CustomTrace.BrowseControls, TraceEventType.Verbose, CustomTrace.NoEventId, "TreeNodeBase::BrowseChildren");
         }
 
         /// <summary>
@@ -303,7 +303,7 @@ namespace Fenvovo.ClientAce.BrowseControls
             if (showInTree)
                 TreeNode.Nodes.Add(child.TreeNode);
 
-            CustomTrace.GetInstance().TraceCodeExit(CustomTrace.BrowseControls, TraceEventType.Verbose, CustomTrace.NoEventId, "TreeNodeBase::AddChild", new object[] { });
+            CustomTrace.GetInstance().TraceCodeExit(CustomTrace.BrowseControls, TraceEventType.Verbose, CustomTrace.NoEventId, "TreeNodeBase::AddChild");
         }
 
         public void AddChild(TreeNodeBase child, int index)
@@ -314,7 +314,7 @@ namespace Fenvovo.ClientAce.BrowseControls
             // aligned.
             m_Children.Insert(index, child);
             TreeNode.Nodes.Insert(index, child.TreeNode);
-            CustomTrace.GetInstance().TraceCodeExit(CustomTrace.BrowseControls, TraceEventType.Verbose, CustomTrace.NoEventId, "TreeNodeBase::AddChild", new object[] { });
+            CustomTrace.GetInstance().TraceCodeExit(CustomTrace.BrowseControls, TraceEventType.Verbose, CustomTrace.NoEventId, "TreeNodeBase::AddChild");
         }
 
         /// <summary>
@@ -345,7 +345,7 @@ namespace Fenvovo.ClientAce.BrowseControls
 				m_TreeNode.Collapse();
 			}
 
-            CustomTrace.GetInstance().TraceCodeExit(CustomTrace.BrowseControls, TraceEventType.Verbose, CustomTrace.NoEventId, "TreeNodeBase::ClearChildren", new object[] { });
+            CustomTrace.GetInstance().TraceCodeExit(CustomTrace.BrowseControls, TraceEventType.Verbose, CustomTrace.NoEventId, "TreeNodeBase::ClearChildren");
         }
 
         /// <summary>
@@ -358,7 +358,7 @@ namespace Fenvovo.ClientAce.BrowseControls
 				if (m_TreeNode.Nodes.Contains(m_Dummy))
 					m_TreeNode.Nodes.Remove(m_Dummy);
 
-            CustomTrace.GetInstance().TraceCodeExit(CustomTrace.BrowseControls, TraceEventType.Verbose, CustomTrace.NoEventId, "TreeNodeBase::RemoveDummy", new object[] { });
+            CustomTrace.GetInstance().TraceCodeExit(CustomTrace.BrowseControls, TraceEventType.Verbose, CustomTrace.NoEventId, "TreeNodeBase::RemoveDummy");
         }
 
 		/// <summary>
@@ -398,7 +398,7 @@ namespace Fenvovo.ClientAce.BrowseControls
                 m_AsyncChildrenCount++;
             }
 
-            CustomTrace.GetInstance().TraceCodeExit(CustomTrace.BrowseControls, TraceEventType.Verbose, CustomTrace.NoEventId, "TreeNodeBase::SetParentsUnrebrowsable", new object[] { });
+            CustomTrace.GetInstance().TraceCodeExit(CustomTrace.BrowseControls, TraceEventType.Verbose, CustomTrace.NoEventId, "TreeNodeBase::SetParentsUnrebrowsable");
         }
 
 		public void ResetRebrowsable()
@@ -427,7 +427,7 @@ namespace Fenvovo.ClientAce.BrowseControls
                 }
             }
 
-            CustomTrace.GetInstance().TraceCodeExit(CustomTrace.BrowseControls, TraceEventType.Verbose, CustomTrace.NoEventId, "TreeNodeBase::ResetRebrowsable", new object[] { });
+            CustomTrace.GetInstance().TraceCodeExit(CustomTrace.BrowseControls, TraceEventType.Verbose, CustomTrace.NoEventId, "TreeNodeBase::ResetRebrowsable");
         }
 
         /// <summary>
@@ -444,7 +444,7 @@ namespace Fenvovo.ClientAce.BrowseControls
             foreach (TreeNodeBase child in children)
                 AddChild(child, true);
 
-            CustomTrace.GetInstance().TraceCodeExit(CustomTrace.BrowseControls, TraceEventType.Verbose, CustomTrace.NoEventId, "TreeNodeBase::SetChildrenVisible", new object[] { });
+            CustomTrace.GetInstance().TraceCodeExit(CustomTrace.BrowseControls, TraceEventType.Verbose, CustomTrace.NoEventId, "TreeNodeBase::SetChildrenVisible");
         }
 	}
 }

@@ -44,7 +44,7 @@ namespace Fenvovo.ClientAce.BrowseControls
                 MenuItems.Add(new MenuItem("Edit Server", new EventHandler(this.menuItemHandlerEditServer)));
             }
 
-            CustomTrace.GetInstance().TraceCodeExit(CustomTrace.BrowseControls, TraceEventType.Verbose, CustomTrace.NoEventId, "XMLDAServer::XMLDAServer",new object[] { });        
+            CustomTrace.GetInstance().TraceCodeExit(CustomTrace.BrowseControls, TraceEventType.Verbose, CustomTrace.NoEventId, "XMLDAServer::XMLDAServer");        
         }
 
         public void menuItemHandlerGetStatus(object sender, EventArgs args)
