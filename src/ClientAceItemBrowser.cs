@@ -1572,7 +1572,7 @@ namespace Fenvovo.ClientAce.BrowseControls
             Cursor.Current = Cursors.WaitCursor;
             try
             {
-                ((TreeNodeBase)e.Node.Tag).BrowseChildren();
+                tag.BrowseChildren();
             }
             catch (Exception exception)
             {
@@ -1583,8 +1583,8 @@ namespace Fenvovo.ClientAce.BrowseControls
                     (exception.InnerException == null ? "" : exception.InnerException.GetType().Name),
                     (exception.InnerException == null ? "" : exception.InnerException.Message),
                     (exception.InnerException == null ? "" : exception.InnerException.StackTrace));
-                ((TreeNodeBase)e.Node.Tag).ClearChildren(false);
-                ((TreeNodeBase)e.Node.Tag).TreeNode.Nodes.Add(new TreeNode(exception.Message.Replace("\r\n", " "), Resources.ICON_NODE, Resources.ICON_NODE));
+                tag.ClearChildren(false);
+                tag.TreeNode.Nodes.Add(new TreeNode(exception.Message.Replace("\r\n", " "), Resources.ICON_NODE, Resources.ICON_NODE));
             }
             finally
             {
@@ -1721,12 +1721,12 @@ namespace Fenvovo.ClientAce.BrowseControls
                 }
                 if (ShowItemList)
                 {
-                    TreeNodeBase base2 = (TreeNodeBase)e.Node.Tag;
-                    if (base2.Children.Count > 0)
+                    TreeNodeBase nodeBase = (TreeNodeBase)e.Node.Tag;
+                    if (nodeBase.Children.Count > 0)
                     {
-                        for (int i = 0; i < base2.Children.Count; i++)
+                        for (int i = 0; i < nodeBase.Children.Count; i++)
                         {
-                            DAChild child = base2.Children[i] as DAChild;
+                            DAChild child = nodeBase.Children[i] as DAChild;
                             if (child != null)
                             {
                                 if (child.IsItem)
@@ -1745,9 +1745,9 @@ namespace Fenvovo.ClientAce.BrowseControls
                             }
                         }
                     }
-                    else if ((e.Node.Tag.GetType() == typeof(DAChild)) && ((DAChild)((object)base2)).IsItem)
+                    else if ((e.Node.Tag.GetType() == typeof(DAChild)) && ((DAChild)nodeBase).IsItem)
                     {
-                        CreateItemList((DAChild)((object)base2), false);
+                        CreateItemList((DAChild)nodeBase, false);
                     }
                     if (ShowPropertyList && SwitchTabpages && e.Node.Tag.GetType().BaseType == typeof(Server))
                     {

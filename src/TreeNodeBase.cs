@@ -439,7 +439,7 @@ namespace Fenvovo.ClientAce.BrowseControls
             // The snapshot is taken because ClearChildren swaps in an empty list and AddChild
             // refills it, so each child ends up once in Children and once in the tree.
             // ClearChildren also sets ChildrenBrowsed to false.
-            TreeNodeBases children = (TreeNodeBases)m_Children.Clone();
+            TreeNodeBases children = m_Children.Clone();
             ClearChildren(false);
             foreach (TreeNodeBase child in children)
                 AddChild(child, true);
