@@ -264,24 +264,6 @@ namespace Fenvovo.ClientAce.BrowseControls
 
         public ClientAceServerBrowser()
         {
-            m_PersistentFileName = "ServerBrowser.config.xml";
-            m_ShowLocalMachine = true;
-            m_ShowCustomRemoteMachine = true;
-            m_ShowRemoteMachine = true;
-            m_BrowseStatus = true;
-
-
-            m_RecentlyUsedServerCount = 5;
-            m_CustomRemoteMachineCount = 5;
-
-            m_ServerCategories = new ServerCategory[] { ServerCategory.CATID_DA10Server, ServerCategory.CATID_XMLDARegistered };
-
-            m_PersistentDoc = new XmlDocument();
-            m_SaveIsPossible = true;
-
-            m_AdditionalMenuItems = new Hashtable();
-            m_AdditionalMenuItemsTable = new Hashtable();
-
             InitializeComponent();
         }
 
