@@ -479,10 +479,10 @@ namespace Fenvovo.ClientAce.BrowseControls
 
                     foreach (OpcUrl url in m_Servers.Keys)
                     {
-                        DaServerMgt mgt2 = m_Servers[url] as DaServerMgt;
-                        if ((mgt2 != null) && mgt2.IsConnected)
+                        DaServerMgt mgt = m_Servers[url] as DaServerMgt;
+                        if ((mgt != null) && mgt.IsConnected)
                         {
-                            mgt2.Disconnect();
+                            mgt.Disconnect();
                         }
                     }
                 }
@@ -1484,7 +1484,7 @@ namespace Fenvovo.ClientAce.BrowseControls
                         createCertificateDlg.DomainName = System.Environment.MachineName;
                         createCertificateDlg.CommonName = CertificateConfiguration.CommonName;
                         createCertificateDlg.Organization = "Enter Organization here";
-                        createCertificateDlg.OrganizationUnit = "Enter OrganizationUnit here"; ;
+                        createCertificateDlg.OrganizationUnit = "Enter OrganizationUnit here";
                         createCertificateDlg.Locality = "Enter Locality here";
                         createCertificateDlg.State = "Enter State here";
                         createCertificateDlg.Country = "Enter Country here e.g. US,DE..";
@@ -1989,9 +1989,9 @@ namespace Fenvovo.ClientAce.BrowseControls
                     mgt.Disconnect();
                 }
                 m_Servers.Remove(key);
-                int item = (int)m_ClientHandles[key];
+                int clientHandle = (int)m_ClientHandles[key];
                 m_ClientHandles.Remove(key);
-                m_ServerNodes.Remove(item);
+                m_ServerNodes.Remove(clientHandle);
                 m_UsedServer = null;
                 OnServerRemoved(this, new ItemBrowserEventArgs(key, m_Servers.Count));
             }
@@ -2326,10 +2326,10 @@ namespace Fenvovo.ClientAce.BrowseControls
                 m_MenuItemConnect.Enabled = true;
                 m_MenuItemDisconnect.Enabled = false;
 
-                TreeNodeBase i = node.Tag as TreeNodeBase;
-                if (null != i)
+                TreeNodeBase nodeBase = node.Tag as TreeNodeBase;
+                if (null != nodeBase)
                 {
-                    OpcUrl url = GetServer(i);
+                    OpcUrl url = GetServer(nodeBase);
 
                     DaServerMgt serverMgt = m_Servers[url] as DaServerMgt;
                     if ((serverMgt != null) && serverMgt.IsConnected)
@@ -2337,7 +2337,7 @@ namespace Fenvovo.ClientAce.BrowseControls
                         serverMgt.Disconnect();
                     }
 
-                    i.ClearChildren(true);
+                    nodeBase.ClearChildren(true);
                 }
             }
 

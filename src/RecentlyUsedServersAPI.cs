@@ -166,32 +166,29 @@ namespace Fenvovo.ClientAce.BrowseControls
                     }
 					// Types other than DA, DX and UA leave this null and get no tree node, yet
 					// still count toward the limit below.
-					Server striped = null;
+					Server serverNode = null;
 					switch(opcUrl.Type)
 					{
 						case OpcType.DA:
-							DAServerAPI webServer = new DAServerAPI(opcUrl.Url);
-							striped = new COMServerEx(parent,opcUrl, Resources.ICON_DASERVER,m_BrowseChildren,m_BrowseStatus,m_BrowseCapabilities,false,webServer);
+							serverNode = new COMServerEx(parent,opcUrl, Resources.ICON_DASERVER,m_BrowseChildren,m_BrowseStatus,m_BrowseCapabilities,false,new DAServerAPI(opcUrl.Url));
 							break;
 
 						case OpcType.DX:
-							DAServerAPI webServer2 = new DAServerAPI(opcUrl.Url);
-                            striped = new COMServerEx(parent, opcUrl, Resources.ICON_DXSERVER, m_BrowseChildren, m_BrowseStatus, m_BrowseCapabilities, false, webServer2);
+                            serverNode = new COMServerEx(parent, opcUrl, Resources.ICON_DXSERVER, m_BrowseChildren, m_BrowseStatus, m_BrowseCapabilities, false, new DAServerAPI(opcUrl.Url));
 							break;
 
 						case OpcType.UA:
-							DAServerAPI webServer3 = new DAServerAPI(opcUrl.Url);
-							striped = new UAServerEx(parent, opcUrl, Resources.ICON_UASERVER, m_BrowseChildren, m_BrowseStatus, m_BrowseCapabilities, false, false, webServer3);
+							serverNode = new UAServerEx(parent, opcUrl, Resources.ICON_UASERVER, m_BrowseChildren, m_BrowseStatus, m_BrowseCapabilities, false, false, new DAServerAPI(opcUrl.Url));
 							break;
 
 					}
 					
-					if(striped != null)
+					if(serverNode != null)
 					{
-						striped.TreeNode.Tag = striped;
-						parent.AddChild(striped,true);
+						serverNode.TreeNode.Tag = serverNode;
+						parent.AddChild(serverNode,true);
 						parent.ChildrenBrowsed = true;
-						striped.ServerRemoved += new Server.RemovedServer(server_NodeRemoved);
+						serverNode.ServerRemoved += new Server.RemovedServer(server_NodeRemoved);
 					}
 						
 					m_CurrentServerCount++;
@@ -265,9 +262,8 @@ namespace Fenvovo.ClientAce.BrowseControls
 			        // A missing or unreadable mode is treated as 1 for the comparison.
 			        tmpMessageSecurityMode = Convert.ToByte(server.GetAttribute(RecentlyUsedServersAPI.MessageSecurityModeAttribute));
 			    }
-			    catch (Exception ex)
+			    catch (Exception)
 			    {
-			        ex.ToString();
 			        tmpMessageSecurityMode = 1;
 			    }
 				if ((opcUrl.Url == currentServerUrl) && 
@@ -319,32 +315,29 @@ namespace Fenvovo.ClientAce.BrowseControls
 
 			string opcUrlName = GetName(opcUrl);
 
-			Server striped = null;
+			Server serverNode = null;
 			switch(opcUrl.Type)
 			{
 				case OpcType.DA:
-					DAServerAPI webServer = new DAServerAPI(opcUrl.Url);
-					striped = new COMServerEx(this.m_Parent,opcUrl, Resources.ICON_DASERVER,m_BrowseChildren,m_BrowseStatus,m_BrowseCapabilities,false,webServer);
+					serverNode = new COMServerEx(this.m_Parent,opcUrl, Resources.ICON_DASERVER,m_BrowseChildren,m_BrowseStatus,m_BrowseCapabilities,false,new DAServerAPI(opcUrl.Url));
 					break;
 
 				case OpcType.DX:
-					DAServerAPI webServer2 = new DAServerAPI(opcUrl.Url);
-					striped = new COMServerEx(this.m_Parent,opcUrl, Resources.ICON_DXSERVER,
-                        m_BrowseChildren,m_BrowseStatus,m_BrowseCapabilities,false,webServer2);
+					serverNode = new COMServerEx(this.m_Parent,opcUrl, Resources.ICON_DXSERVER,
+                        m_BrowseChildren,m_BrowseStatus,m_BrowseCapabilities,false,new DAServerAPI(opcUrl.Url));
 					break;
                 case OpcType.UA:
-                    DAServerAPI webServer3 = new DAServerAPI(opcUrl.Url);
-                        striped = new UAServerEx(this.m_Parent, opcUrl, Resources.ICON_UASERVER, m_BrowseChildren, m_BrowseStatus, m_BrowseCapabilities, false, false, webServer3);
+                        serverNode = new UAServerEx(this.m_Parent, opcUrl, Resources.ICON_UASERVER, m_BrowseChildren, m_BrowseStatus, m_BrowseCapabilities, false, false, new DAServerAPI(opcUrl.Url));
                     break;
 			}
 					
 			// Without a parent yet there is no tree to show the server in; GetChildren shows it later.
-			if(striped != null && this.m_Parent != null)
+			if(serverNode != null && this.m_Parent != null)
 			{
-				striped.TreeNode.Tag = striped;
+				serverNode.TreeNode.Tag = serverNode;
 				// Position 0 puts the newest server first in the tree, matching the XML order.
-				this.m_Parent.AddChild(striped,0);
-				striped.ServerRemoved += new Server.RemovedServer(server_NodeRemoved);
+				this.m_Parent.AddChild(serverNode,0);
+				serverNode.ServerRemoved += new Server.RemovedServer(server_NodeRemoved);
 			}
 					
 			// Example: with MaxCount 5, a sixth node brings the count to 6, so index 5, the last,

@@ -325,17 +325,14 @@ namespace Fenvovo.ClientAce.BrowseControls
             CustomTrace.GetInstance().TraceCodeEntry(CustomTrace.BrowseControls, TraceEventType.Verbose, CustomTrace.NoEventId, "TreeNodeBase::ClearChildren", "addDummy: {0}", addDummy.ToString());
             m_Children = new TreeNodeBases();
 			ChildrenBrowsed = false;
-            int i = 0;
             try
             {
                 // The TreeNode property creates the node if needed, so m_TreeNode is non-null for
                 // the placeholder step below.
                 TreeNode.Nodes.Clear();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                i++;
-                ex.ToString();
             }
 
 			if (addDummy)

@@ -626,8 +626,8 @@ namespace Fenvovo.ClientAce.BrowseControls
 
 			try
 			{
-				var tmp = (GetCOMServersDelegate)ar.AsyncState;
-				var node = tmp.EndInvoke(ar);
+				var getCOMServers = (GetCOMServersDelegate)ar.AsyncState;
+				var node = getCOMServers.EndInvoke(ar);
 
 				CallbackDelegate pCBDelegate = new CallbackDelegate(OnCreateChildNodes);
 				node.TreeNode.TreeView.BeginInvoke(pCBDelegate, node);
