@@ -2393,13 +2393,13 @@ namespace Fenvovo.ClientAce.BrowseControls
 			}
 
 			XmlElement root = m_PersistentDoc.DocumentElement;
-			XmlNode t = root.SelectSingleNode("CertificateThumbprint");
-			if (null == t)
+			XmlNode thumbprintNode = root.SelectSingleNode("CertificateThumbprint");
+			if (null == thumbprintNode)
 			{
 				return;
 			}
 
-			root.RemoveChild(t);
+			root.RemoveChild(thumbprintNode);
 
 			XmlElement certThumbprint = m_PersistentDoc.CreateElement("CertificateThumbprint");
 			// Create a string from the thumbprint
@@ -2466,15 +2466,15 @@ namespace Fenvovo.ClientAce.BrowseControls
 						m_PersistentDoc.XmlResolver = null;
 						m_PersistentDoc.Load(fileName);
 						XmlElement root = m_PersistentDoc.DocumentElement;
-						XmlNode t = root.SelectSingleNode("CertificateThumbprint");
-						if (null == t)
+						XmlNode thumbprintNode = root.SelectSingleNode("CertificateThumbprint");
+						if (null == thumbprintNode)
 						{
 							writeAccess = false;
 							return writeAccess;
 						}
 
-						XmlElement ct = t as XmlElement;
-						String hexString = ct.GetAttribute("Data");
+						XmlElement thumbprintElement = thumbprintNode as XmlElement;
+						String hexString = thumbprintElement.GetAttribute("Data");
 						// An empty Data attribute (a new file) holds no thumbprint yet.
 						if (hexString.Length == 0)
 						{

@@ -10,23 +10,23 @@ namespace Fenvovo.ClientAce.BrowseControls
     public class ItemBrowserEventArgs : EventArgs
     {
         #region Properties ********************************************************
-        private OpcUrl[] x_urls;
+        private OpcUrl[] m_Urls;
         public OpcUrl[] OpcUrls
         {
             get
             {
-                return x_urls;
+                return m_Urls;
             }
         }
         /// <summary>
         /// Taken from the caller unchanged; the class never compares it with the length of OpcUrls.
         /// </summary>
-        private int x_currentServerCount;
+        private int m_CurrentServerCount;
         public int CurrentServerCount
         {
             get
             {
-                return x_currentServerCount;
+                return m_CurrentServerCount;
             }
         }
         #endregion
@@ -47,8 +47,8 @@ namespace Fenvovo.ClientAce.BrowseControls
             #endregion
             // A single address is wrapped in a one-element array, so OpcUrls has the same shape
             // whichever constructor was used.
-            x_urls = new OpcUrl[1] { url };
-            x_currentServerCount = currentServerCount;
+            m_Urls = new OpcUrl[1] { url };
+            m_CurrentServerCount = currentServerCount;
             #region Code Trace
             CustomTrace.GetInstance()
                 .TraceCodeExit(
@@ -75,8 +75,8 @@ namespace Fenvovo.ClientAce.BrowseControls
                 "urlCount: {0}, currentServerCount: {1}",
                 urls.Length.ToString(), currentServerCount.ToString());
             #endregion
-            x_urls = urls;
-            x_currentServerCount = currentServerCount;
+            m_Urls = urls;
+            m_CurrentServerCount = currentServerCount;
             #region Code Trace
             CustomTrace.GetInstance()
                 .TraceCodeExit(

@@ -321,17 +321,17 @@ namespace Fenvovo.ClientAce.BrowseControls
 
 				#region normal browsing
 
-				string m_continuationPoint = "";
+				string continuationPoint = "";
 
 				bool hasMoreElements;
 
 				// Property IDs 1 and 5 are requested with the browse. Element properties therefore
 				// arrive in that order: index 0 holds the data type and index 1 holds the access
 				// rights, and the tree-label code below reads them by index.
-				DaServerMgt.Browse(itemName, itemPath, ref m_continuationPoint, 0, Fenvovo.ClientAce.OpcDaClient.BrowseFilter.ALL, propertyIDs, false, true, out elements, out hasMoreElements);
+				DaServerMgt.Browse(itemName, itemPath, ref continuationPoint, 0, Fenvovo.ClientAce.OpcDaClient.BrowseFilter.ALL, propertyIDs, false, true, out elements, out hasMoreElements);
 
 				// fetch each element.	
-				if (!string.IsNullOrEmpty(m_continuationPoint))
+				if (!string.IsNullOrEmpty(continuationPoint))
 				{
 					System.Collections.ArrayList list = new System.Collections.ArrayList();
 					while (true)
@@ -344,11 +344,11 @@ namespace Fenvovo.ClientAce.BrowseControls
 						// leaves nothing to add twice. The list already holds every element
 						// collected so far.
 						elements = null;
-						if (string.IsNullOrEmpty(m_continuationPoint))
+						if (string.IsNullOrEmpty(continuationPoint))
 						{
 							break;
 						}
-						DaServerMgt.Browse(itemName, itemPath, ref m_continuationPoint, 0, Fenvovo.ClientAce.OpcDaClient.BrowseFilter.ALL, propertyIDs, false, true, out elements, out hasMoreElements);
+						DaServerMgt.Browse(itemName, itemPath, ref continuationPoint, 0, Fenvovo.ClientAce.OpcDaClient.BrowseFilter.ALL, propertyIDs, false, true, out elements, out hasMoreElements);
 					}
 
 					elements = (Fenvovo.ClientAce.OpcDaClient.BrowseElement[])list.ToArray(typeof(Fenvovo.ClientAce.OpcDaClient.BrowseElement));
