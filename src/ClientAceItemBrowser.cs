@@ -339,8 +339,7 @@ namespace Fenvovo.ClientAce.BrowseControls
                         arrayList.Add(url);
                     }
                 }
-                OpcUrl[] result = (OpcUrl[])arrayList.ToArray(typeof(OpcUrl));
-                return result;
+                return (OpcUrl[])arrayList.ToArray(typeof(OpcUrl));
             }
         }
 

@@ -771,7 +771,6 @@ namespace Fenvovo.ClientAce.BrowseControls
 				"DAServerAPI::BrowseStatus", 
 				"Parent: {0}", 
 				parent.Name);
-			System.Collections.ArrayList statusList= new System.Collections.ArrayList();
 			try 
 			{
                 string continuationPoint = "";
@@ -797,20 +796,15 @@ namespace Fenvovo.ClientAce.BrowseControls
 				}
 				else
 				{
-					statusList.Add("Error fetching status data.");
-				
-					foreach(string statusString in statusList)
-					{
-						GenericNode child = new GenericNode(
-							parent,
-							statusString,
-							Resources.ICON_PROPERTY,
-							false,
-							false,
-							null);
+					GenericNode child = new GenericNode(
+						parent,
+						"Error fetching status data.",
+						Resources.ICON_PROPERTY,
+						false,
+						false,
+						null);
 
-						parent.AddChild(child, true);
-					}
+					parent.AddChild(child, true);
 				}
 			}
 			catch (Exception exc) 
