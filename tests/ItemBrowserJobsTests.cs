@@ -162,8 +162,8 @@ namespace BrowseControls.Tests
         public void DisconnectAndConnectFromTheMenuAndByProgram()
         {
             TreeNode server = Expand(AddServer(Da));
-            Func<bool> connected = () => Browsed(server) && server.ImageIndex == 16;
-            Func<bool> disconnected = () => !Browsed(server) && server.ImageIndex == 18;
+            Func<bool> connected = () => Browsed(server) && server.ImageIndex == Resources.ICON_DASERVER;
+            Func<bool> disconnected = () => !Browsed(server) && server.ImageIndex == Resources.ICON_DASERVERDISCONNECTED;
             Assert.True(connected());
 
             Menu(server, "Disconnect").PerformClick();

@@ -77,7 +77,7 @@ namespace BrowseControls.Tests
 
             TreeNode root = Expand(Root(browser, Da));
             Assert.Equal(new[] { "Read this first", "Plant" }, Texts(root.Nodes));
-            Assert.Equal(9, root.Nodes[0].ImageIndex);
+            Assert.Equal(Resources.ICON_HINT, root.Nodes[0].ImageIndex);
             TreeNode line1 = Expand(Find(Expand(Find(root.Nodes, "Plant")).Nodes, "Line1"));
 
             Assert.Equal(new[] { "Counter   [ RW, Int32 ]", "Temperature   [ R, Double ]", "Setpoint   [ W, Double ]",
@@ -109,7 +109,7 @@ namespace BrowseControls.Tests
 
             TreeNode line1 = Expand(Find(plant.Nodes, "Line1"));
 
-            Assert.Equal(12, line1.ImageIndex);
+            Assert.Equal(Resources.ICON_BRANCHERROR, line1.ImageIndex);
             Assert.Equal(new[] { "The item ID Plant.Line1 is not known to the server." }, Texts(line1.Nodes));
         }
 
@@ -119,18 +119,18 @@ namespace BrowseControls.Tests
             ClientAceItemBrowser browser = NewItemBrowser();
             browser.AddServer(Da);
             TreeNode root = Root(browser, Da);
-            Assert.Equal(18, root.ImageIndex);
+            Assert.Equal(Resources.ICON_DASERVERDISCONNECTED, root.ImageIndex);
 
             Expand(root);
-            Pump(() => root.ImageIndex == 16);
+            Pump(() => root.ImageIndex == Resources.ICON_DASERVER);
             browser.Disconnect(new OpcUrl(Da));
-            Pump(() => root.ImageIndex == 18);
+            Pump(() => root.ImageIndex == Resources.ICON_DASERVERDISCONNECTED);
             Assert.Equal(new[] { "dummy" }, Texts(root.Nodes));
 
             Expand(root);
-            Pump(() => root.ImageIndex == 16);
+            Pump(() => root.ImageIndex == Resources.ICON_DASERVER);
             browser.DisconnectAll();
-            Pump(() => root.ImageIndex == 18);
+            Pump(() => root.ImageIndex == Resources.ICON_DASERVERDISCONNECTED);
         }
 
         // Job 3: XML-DA.
